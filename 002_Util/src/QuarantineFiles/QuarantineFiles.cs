@@ -286,7 +286,7 @@ namespace Util.QuarantineFiles
                     {
                         using (FileCrypto fileCrypto = new CryptoTools.FileCrypto())
                         {
-                            fileCrypto.FIleEncrypt(inFile, outFile, Salt, callback);
+                            fileCrypto.FIleEncrypt(inFile, outFile, Salt, callback, item.Serialize());
                         }
                     }
                     File.Delete(file);
@@ -446,7 +446,7 @@ namespace Util.QuarantineFiles
                         {
                             using (FileCrypto fileCrypto = new CryptoTools.FileCrypto())
                             {
-                                fileCrypto.FIleEncrypt(inFile, outFile, Salt, callback);
+                                fileCrypto.FIleEncrypt(inFile, outFile, Salt, callback, item.Serialize());
                             }
                         }
                         File.Delete(file);
@@ -634,7 +634,7 @@ namespace Util.QuarantineFiles
                     {
                         using (var fileCrypto = new CryptoTools.FileCrypto())
                         {
-                            fileCrypto.FIleEncrypt(inFile, outFile, Salt, null);
+                            fileCrypto.FIleEncrypt(inFile, outFile, Salt, null, item.Serialize());
                         }
 
                         using (MD5 md5 = MD5.Create())

@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Util.CryptoTools
+{
+    public class Crypto
+    {
+        private static readonly byte[] KeySalt = Encoding.UTF8.GetBytes("Util.CryptoTools.Crypto");
+        private const string Secret = "SecuritySuiteStringKey";
+        private const string XorKey = "SecuritySuiteXorKey";
+
+        private readonly int _seed;
+
+        public Crypto(int seed)
+        {
+            _seed = seed;
+        }
+
+        /// <summary>
+        /// Mixes each character with the key and gives the result as hex, so the same text and
+        /// seed always give the same printable key.
+        /// </summary>
+        public string Xor(string text)
+        {
+            var result = new StringBuilder(text.Length * 4);
+            for (var i = 0; i < text.Length; i++)
+            {
+                result.Append(((int)(text[i] ^ XorKey[(i + _seed) % XorKey.Length])).ToString("x4"));
+            }
+            return result.ToString();
+        }
+
+        internal static Aes CreateAes(string password, byte[] salt)
+        {
+            var aes = Aes.Create();
+            using (var derive = new Rfc2898DeriveBytes(password, salt, 10000))
+            {
+                aes.Key = derive.GetBytes(32);
+                aes.IV = derive.GetBytes(16);
+            }
+            return aes;
+        }
+
+        /// <summary>
+        /// Base64 of a random salt followed by the AES cipher text.
+        /// </summary>
+        public static string EncryptStringAes(string plainText)
+        {
+            var salt = new byte[16];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
+            using (var aes = CreateAes(Secret, salt))
+            using (var output = new MemoryStream())
+            {
+                output.Write(salt, 0, salt.Length);
+                using (var crypto = new CryptoStream(output, aes.CreateEncryptor(), CryptoStreamMode.Write))
+                {
+                    var bytes = Encoding.UTF8.GetBytes(plainText ?? string.Empty);
+                    crypto.Write(bytes, 0, bytes.Length);
+                }
+                return Convert.ToBase64String(output.ToArray());
+            }
+        }
+
+        public static string DecryptStringAes(string cipherText)
+        {
+            var data = Convert.FromBase64String(cipherText);
+            var salt = new byte[16];
+            Array.Copy(data, salt, salt.Length);
+            using (var aes = CreateAes(Secret, salt))
+            using (var decryptor = aes.CreateDecryptor())
+            {
+                return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, salt.Length, data.Length - salt.Length));
+            }
+        }
+    }
+}
