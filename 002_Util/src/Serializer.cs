@@ -33,7 +33,7 @@ namespace Util
         {
             if (value == "[]") return null;
 
-            return (IDictionary<string, object>)JsonConvert.DeserializeObject(value);
+            return JsonConvert.DeserializeObject<Dictionary<string, object>>(value);
         }
 
         public static string[] DeserializeToArray(string value)
