@@ -145,7 +145,7 @@ namespace SavapiHelper
         {
             try
             {
-                Savapi.Initialize(productId, ProtectionCloud.No, OnAccessScan.Full, default(EngineReloadHandling));
+                Savapi.Initialize(productId, ProtectionCloud.Disabled, OnAccessScan.Enabled, default(EngineReloadHandling));
             }
             catch (Exception ex)
             {

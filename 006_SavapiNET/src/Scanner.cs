@@ -22,11 +22,11 @@ namespace SavapiNET
 
             // Only ordinary scanners in this mode take part in the barrier reload. On-access
             // scanners never join it.
-            if (!isOnAccessScanner && Savapi.EngineReloadHandling == EngineReloadHandlingModes.NoRewiringOnReload)
+            if (!isOnAccessScanner && Savapi.EngineReloadHandling == EngineReloadHandling.NoRewiringOnReload)
             {
                 EngineReload += (sender, args) =>
                 {
-                    if (args.ReloadEvent == ReloadEvent.SignalReloadDone)
+                    if (args.ReloadEvent == ReloadEvent.ReinitializeScanner)
                     {
                         ReinitializeScanner();
                     }
@@ -95,7 +95,7 @@ namespace SavapiNET
 
         public void ScanDirectory(string directoryPath, string searchPattern)
         {  
-            Wow64Interop.DisableWow64FSRedirection(ref Wow64Interop.Wow64Value);     
+            Util.Wow64Interop.DisableWow64FSRedirection(ref Util.Wow64Interop.Wow64Value);     
             try
             {
                 // Enumeration and scan failures are raised as OnReportError events and are not
@@ -132,7 +132,7 @@ namespace SavapiNET
             scannersBarrier = new Barrier(0, b =>
             {
                 var res = NativeMethods.SAVAPI_reload_engine();
-                if (res != Status.Ok)
+                if (res != Status.Success)
                     throw new SavapiException(res);
                 Savapi.EngineReloaded.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.SignalReloadDone));
             });
