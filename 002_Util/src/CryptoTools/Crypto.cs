@@ -32,6 +32,13 @@ namespace Util.CryptoTools
             return result.ToString();
         }
 
+        internal static byte[] NewSalt()
+        {
+            var salt = new byte[16];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
+            return salt;
+        }
+
         internal static Aes CreateAes(string password, byte[] salt)
         {
             var aes = Aes.Create();
@@ -48,8 +55,7 @@ namespace Util.CryptoTools
         /// </summary>
         public static string EncryptStringAes(string plainText)
         {
-            var salt = new byte[16];
-            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
+            var salt = NewSalt();
             using (var aes = CreateAes(Secret, salt))
             using (var output = new MemoryStream())
             {

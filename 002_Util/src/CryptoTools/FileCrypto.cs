@@ -19,8 +19,7 @@ namespace Util.CryptoTools
             output.Write(BitConverter.GetBytes(header.Length), 0, 4);
             output.Write(header, 0, header.Length);
 
-            var salt = new byte[16];
-            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
+            var salt = Crypto.NewSalt();
             output.Write(salt, 0, salt.Length);
 
             using (var aes = Crypto.CreateAes(password, salt))
