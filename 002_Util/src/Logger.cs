@@ -51,3 +51,10 @@ namespace Util
     {
     }
 }
+
+namespace Util
+{
+    public class LoggerSavapi : LogFile<LoggerSavapi>
+    {
+    }
+}

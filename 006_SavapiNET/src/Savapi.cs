@@ -274,9 +274,9 @@ namespace SavapiNET
 
         private static int OnAccessInitCallback(IntPtr savapi_fd)
         {
-            // Subscribers are expected to put the Scanner they create for this handle into
-            // eventArgs.scanner. Whatever is there afterwards gets stored.
-            var eventArgs = new OnAccessInstanceEventArgs(ref savapi_fd);
+            // The Scanner made for this handle travels in eventArgs.scanner, so subscribers can hook
+            // its events. Whatever is there afterwards gets stored.
+            var eventArgs = new OnAccessInstanceEventArgs(ref savapi_fd) { scanner = CreateScanner(savapi_fd) };
             OnAccessScannerInitCallback.SafeInvoke(null, eventArgs);
 
             onAccessPtrScannersMutex.WaitOne();

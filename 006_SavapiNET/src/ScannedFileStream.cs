@@ -20,7 +20,7 @@ namespace SavapiNET
         /// </summary>
         internal static void CheckResult(int result)
         {
-            if (result!=(int)Status.Ok)
+            if (result!=(int)Status.Success)
                 throw new IOException();
         }
 

@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using SavapiNET;
+using Util;
+using Xunit;
+
+namespace Security.Tests
+{
+    [CollectionDefinition("Engine", DisableParallelization = true)]
+    public class EngineCollection
+    {
+    }
+
+    /// <summary>
+    /// The engine wrapper over the engine stand-in (stubs/native/savapi.c) built beside the tests.
+    /// </summary>
+    [Collection("Engine")]
+    public class EngineTests : IDisposable
+    {
+        private const string Pattern = "SECURITY-SUITE-HARMLESS-TEST-PATTERN";
+        private static readonly string MotifLib = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MotifLib");
+        private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+        public EngineTests()
+        {
+            Directory.CreateDirectory(folder);
+            Savapi.SavapiSdkBinPath = MotifLib;
+        }
+
+        public void Dispose()
+        {
+            if (Savapi.IsInitialized)
+                Savapi.Uninitialize();
+        }
+
+        private string NewFile(string name, string text)
+        {
+            var path = Path.Combine(folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        private static Dictionary<string, FileStatusData> Collect(IScanner scanner)
+        {
+            var answers = new Dictionary<string, FileStatusData>();
+            scanner.OnReportFileStatus += (sender, e) => { lock (answers) answers[e.FileName] = e.FileStatusData; };
+            return answers;
+        }
+
+        [Fact]
+        public void InitializeReportsVersionsAndForwardsTheEngineLog()
+        {
+            var messages = new List<string>();
+            Savapi.OnLoggerMessage += (sender, e) => messages.Add(e.LogMessage);
+            Savapi.LogLevel = LoggingLevel.Debug;
+            Savapi.Initialize(12870, ProtectionCloud.Enabled, OnAccessScan.Enabled);
+
+            Assert.True(Savapi.IsInitialized && Savapi.IsApcInitialized && Savapi.IsOnAccessInitialized);
+            Assert.Equal(new Version(8, 20, 21, 22), Savapi.VdfVersion);
+            Assert.Contains("VDF version: 8.20.21.22", Savapi.EngineVersion);
+            Assert.Equal(5, Savapi.Version.Major);
+            Assert.Equal(DateTime.Today.ToString("yyyyMMdd"), Savapi.GetKeyExpiration());
+            Assert.Contains(messages, m => m.StartsWith("engine initialized"));
+
+            Savapi.ExtractMalwareNames(folder);
+            Assert.Equal(Path.Combine(folder, "malware_names.txt"), Savapi.GetMalwareNamesFile());
+            Assert.Contains("Test/Harmless.Pattern", File.ReadAllLines(Savapi.GetMalwareNamesFile()));
+
+            Savapi.Uninitialize();
+            Assert.False(Savapi.IsInitialized);
+            Assert.Null(Savapi.GetKeyExpiration());
+        }
+
+        [Fact]
+        public void InitializeFailsWithoutSignatures()
+        {
+            var error = Assert.Throws<SavapiException>(() => Savapi.Initialize(
+                new SavapiGlobalInitProperties { ProductId = 1, VdfsDirectoryPath = folder }, ProtectionCloud.Disabled, OnAccessScan.Disabled, EngineReloadHandling.Automatic));
+            Assert.Equal(Status.NotFound, error.Code);
+            Assert.False(Savapi.IsInitialized);
+        }
+
+        [Fact]
+        public void ScanDirectoryReportsEveryCallback()
+        {
+            Savapi.Initialize(1, ProtectionCloud.Disabled);
+            var infected = NewFile(Path.Combine("sub", "bad.txt"), "xx " + Pattern);
+            var clean = NewFile("clean.txt", "nothing");
+            var skipped = NewFile("skip.txt", Pattern);
+            NewFile("other.log", Pattern);
+            var archive = NewFile("a.zip", "PK\u0003\u0004" + Pattern);
+            using (var scanner = Savapi.CreateScanner())
+            {
+                var answers = Collect(scanner);
+                var seen = new List<string>();
+                scanner.Options.ScanProgress = true;
+                scanner.OnPreScan += (sender, e) => e.Cancel = e.FileName == skipped;
+                scanner.OnArchiveOpen += (sender, e) => { seen.Add("archive " + e.OpenArchiveData.FileDetails.Type); e.Cancel = true; };
+                scanner.OnReportProgress += (sender, e) => seen.Add("progress " + e.Progress);
+                scanner.OnReportContent += (sender, e) => seen.Add(e.Content);
+                scanner.OnReportScanDetails += (sender, e) => seen.Add("details");
+                var errors = new List<SavapiNET.ErrorEventArgs>();
+                scanner.OnReportError += (sender, e) => errors.Add(e);
+
+                scanner.ScanDirectory(folder, "*.*");
+                Assert.Equal(Status.NotFound, scanner.ScanFile(Path.Combine(folder, "missing.txt")));
+                scanner.ScanDirectory(Path.Combine(folder, "absent"), "*");
+
+                Assert.Equal(ScanStatus.Malware, answers[infected].ScanAnswer);
+                Assert.Equal("Test/Harmless.Pattern", answers[infected].MalwareInfo.Name);
+                Assert.Equal("virus", answers[infected].MalwareInfo.Type);
+                Assert.Equal(infected, answers[infected].FileDetails.Name);
+                Assert.Equal(ScanStatus.Clean, answers[clean].ScanAnswer);
+                Assert.False(answers.ContainsKey(skipped));
+                Assert.False(answers.ContainsKey(archive));
+                Assert.Contains("archive File", seen);
+                Assert.Contains("progress 100", seen);
+                Assert.Contains("text/plain", seen);
+                Assert.Contains("details", seen);
+                Assert.Equal(2, errors.Count);
+                Assert.Equal(Path.Combine(folder, "missing.txt"), errors[0].ErrorData.FileName);
+                Assert.IsType<DirectoryNotFoundException>(errors[1].Exception);
+            }
+        }
+
+        [Fact]
+        public void AbortStopsTheDirectoryScan()
+        {
+            Savapi.Initialize(1, ProtectionCloud.Disabled);
+            for (int i = 0; i < 5; i++)
+                NewFile("f" + i + ".txt", "text");
+            using (var scanner = Savapi.CreateScanner())
+            {
+                var answers = Collect(scanner);
+                int started = 0;
+                scanner.OnPreScan += (sender, e) => { started++; scanner.AbortScan(); };
+                scanner.ScanDirectory(folder, "*");
+                Assert.Equal(1, started);
+                Assert.Empty(answers);
+            }
+        }
+
+        [Fact]
+        public void OptionsReachTheEngineAndFollowTheReadRules()
+        {
+            Savapi.Initialize(1, ProtectionCloud.Disabled);
+            var adware = NewFile("ad.txt", "SECURITY-SUITE-ADWARE-TEST-PATTERN");
+            using (var scanner = Savapi.CreateScanner())
+            {
+                var options = scanner.Options;
+                options.ArchiveMaxSize = 7;
+                options.HeuristicLevel = HeuristicDetectionLevels.High;
+                options.TempDirectory = folder;
+                options.Repair = true;
+                options.EnableNotify(NotifyCategory.OfficeMacro, true);
+                Assert.Equal(7u, options.ArchiveMaxSize);
+                Assert.Equal(HeuristicDetectionLevels.High, options.HeuristicLevel);
+                Assert.Equal(folder, options.TempDirectory);
+                Assert.True(options.Repair);
+                Assert.True(options.IsNotifyEnabled(NotifyCategory.OfficeMacro));
+                Assert.False(options.IsNotifyEnabled(NotifyCategory.Office));
+                Assert.Equal(new Version(8, 20, 21, 22), options.VdfVersion);
+                Assert.Equal(2u, options.VdfNumberOfSignatures);
+                Assert.Equal(DateTime.Today, options.SavapiExpirationData);
+                // longer than the first 32-character buffer: read again with the size the engine asks for
+                Assert.Equal("application of dubious origin", options.GetDescription(DetectionCategory.ApplicationOfDubiousOrigin));
+                Assert.Equal("potentially unwanted application", options.GetDescription(DetectionCategory.PotentialUnwantedApplication));
+                var answers = Collect(scanner);
+                options.EnableCategory(DetectionCategory.Adwertisement, false);
+                Assert.False(options.IsCategoryEnabled(DetectionCategory.Adwertisement));
+                scanner.ScanFile(adware);
+                Assert.Equal(ScanStatus.Clean, answers[adware].ScanAnswer);
+                options.EnableAllCategories();
+                scanner.ScanFile(adware);
+                Assert.Equal("Adware/Test.Pattern", answers[adware].MalwareInfo.Name);
+
+                // with the engine gone every read fails: empty text, version 0.0, a flag throws
+                Savapi.Uninitialize();
+                Assert.Equal(string.Empty, options.ScanMode);
+                Assert.Equal(new Version(), options.SavapiVersion);
+                Assert.ThrowsAny<Exception>(() => options.ScanArchive);
+            }
+        }
+    }
+}
