@@ -648,17 +648,14 @@ static int skipped(const char *path)
     return skip;
 }
 
-static void *watch(void *folder)
+static char *oa_folder;
+static int oa_fd;
+
+static void *watch(void *unused)
 {
     char events[8192] __attribute__((aligned(8))), path[4096];
-    int fd = inotify_init1(IN_NONBLOCK);
-    if (fd < 0 || inotify_add_watch(fd, folder, IN_CLOSE_WRITE | IN_MOVED_TO) < 0) {
-        log_message(LOG_ERROR, "on-access cannot watch %s", folder);
-        if (fd >= 0)
-            close(fd);
-        return NULL;
-    }
-    log_message(LOG_INFO, "on-access watching %s", folder);
+    int fd = oa_fd;
+    log_message(LOG_INFO, "on-access watching %s", oa_folder);
     while (oa_running) {
         struct pollfd ready = { fd, POLLIN, 0 };
         if (poll(&ready, 1, 100) <= 0)
@@ -669,7 +666,7 @@ static void *watch(void *folder)
             at += sizeof *event + event->len;
             if (!event->len || !strcmp(oa_options[OA_SCAN_AT_FILE_CHANGES], "0"))
                 continue;
-            snprintf(path, sizeof path, "%s/%s", (char *)folder, event->name);
+            snprintf(path, sizeof path, "%s/%s", oa_folder, event->name);
             if (skipped(path))
                 continue;
             instance *inst = oa_instances[oa_next++ % oa_count];
@@ -687,19 +684,26 @@ static void *watch(void *folder)
 
 int SAVAPI_OA_start_scan(void)
 {
-    static char *folder;
     if (!oa_initialized)
         return NOT_INITIALIZED;
     if (!oa_count)
         return ERROR;
     if (oa_running)
         return OK;
-    free(folder);
-    folder = slashes(getenv("SAVAPI_STUB_ONACCESS_DIR"));
-    if (!folder[0])
+    free(oa_folder);
+    oa_folder = slashes(getenv("SAVAPI_STUB_ONACCESS_DIR"));
+    if (!oa_folder[0])
         return OK;
+    /* the watch is in place before this returns, so no change after it is missed */
+    oa_fd = inotify_init1(IN_NONBLOCK);
+    if (oa_fd < 0 || inotify_add_watch(oa_fd, oa_folder, IN_CLOSE_WRITE | IN_MOVED_TO) < 0) {
+        log_message(LOG_ERROR, "on-access cannot watch %s", oa_folder);
+        if (oa_fd >= 0)
+            close(oa_fd);
+        return ERROR;
+    }
     oa_running = 1;
-    return pthread_create(&oa_thread, NULL, watch, folder) ? ERROR : OK;
+    return pthread_create(&oa_thread, NULL, watch, NULL) ? ERROR : OK;
 }
 
 int SAVAPI_OA_stop_scan(void)

@@ -186,5 +186,124 @@ namespace Security.Tests
                 Assert.ThrowsAny<Exception>(() => options.ScanArchive);
             }
         }
+
+        [Fact]
+        public void ReloadReplaysTheOptionsInBothModes()
+        {
+            var events = new List<ReloadEvent>();
+            Savapi.EngineReloaded = (sender, e) => { lock (events) events.Add(e.ReloadEvent); };
+            // the engine folder holds no signatures, so the reload from its copy fails and the
+            // scanners are released, the engine reloaded behind the barrier and the scanners rebuilt
+            Savapi.Initialize(new SavapiGlobalInitProperties { ProductId = 1, EngineDirectoryPath = folder }, ProtectionCloud.Disabled, OnAccessScan.Disabled, EngineReloadHandling.NoRewiringOnReload);
+            using (var scanner = Savapi.CreateScanner())
+            {
+                scanner.Options.ArchiveMaxSize = 9;
+                var before = scanner.GetSavapiInstance();
+                Savapi.ReloadEngine();
+                Assert.True(SpinWait.SpinUntil(() => { lock (events) return events.Count == 2; }, 5000));
+                Assert.Equal(9u, scanner.Options.ArchiveMaxSize);
+                Assert.Equal(new[] { ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone }, events.ToArray());
+                Assert.NotEqual(before, scanner.GetSavapiInstance());
+
+                Savapi.GlobalInitProperties.EngineDirectoryPath = MotifLib;
+                events.Clear();
+                Savapi.ReloadEngine();
+                Assert.Equal(9u, scanner.Options.ArchiveMaxSize);
+                Assert.Equal(new[] { ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone }, events.ToArray());
+                Assert.Equal(Status.NotFound, Savapi.ReloadEngine(new SavapiGlobalInitProperties { VdfsDirectoryPath = folder }));
+            }
+            Savapi.Uninitialize();
+
+            Savapi.Initialize(1, ProtectionCloud.Disabled);
+            using (var scanner = Savapi.CreateScanner())
+            {
+                scanner.Options.ArchiveMaxSize = 9;
+                var before = scanner.GetSavapiInstance();
+                Savapi.RestartEngine();
+                Savapi.ReloadEngine();
+                Assert.Equal(before, scanner.GetSavapiInstance());
+                Assert.Equal(9u, scanner.Options.ArchiveMaxSize);
+            }
+            Savapi.EngineReloaded = null;
+        }
+
+        [Fact]
+        public void OnAccessDeniesAChangedInfectedFile()
+        {
+            Environment.SetEnvironmentVariable("SAVAPI_STUB_ONACCESS_DIR", folder);
+            var states = new List<bool>();
+            var denied = new BlockingCollection<string>();
+            int created = 0, released = 0;
+            Savapi.ApStateChanged += states.Add;
+            Savapi.OnAccessScannerInitCallback += (sender, args) =>
+            {
+                created++;
+                var malware = false;
+                args.scanner.OnReportFileStatus += (s, e) => malware = e.FileStatusData.ScanAnswer == ScanStatus.Malware;
+                args.scanner.OnAccessFileResult += (s, e) =>
+                {
+                    if (!malware)
+                        return;
+                    e.OnAccessScanAction = OnAccessScanAction.Deny;
+                    denied.Add(e.OnAccessFileResult.Filename);
+                };
+            };
+            Savapi.OnAccessScannerUninitCallback += (sender, args) => released++;
+            Savapi.Initialize(1, ProtectionCloud.Disabled, OnAccessScan.Enabled);
+            Assert.True(Savapi.OnAccessCreateScanners());
+            Savapi.onAccess.ExtensionsList = "txt";
+            Savapi.onAccess.ExceptedFiles = Path.Combine(folder, "skip") + "*.*;";
+            Assert.Equal("txt", Savapi.onAccess.ExtensionsList);
+
+            Assert.True(Savapi.OnAccessStartScan());
+            NewFile("skip.txt", Pattern);
+            NewFile("bad.log", Pattern);
+            NewFile("clean.txt", "text");
+            var infected = NewFile("bad.txt", Pattern);
+            Assert.True(denied.TryTake(out var file, 5000));
+            Assert.Equal(infected, file);
+            Assert.False(Savapi.OnAccessStopScan());
+            Assert.Empty(denied);
+
+            Savapi.Uninitialize();
+            Assert.Equal(16, created);
+            Assert.Equal(16, released);
+            Assert.Equal(new[] { true, false }, states);
+        }
+
+        [Fact]
+        public void AgentAndPoolShareTheWorkAndTheStreamReadsTheFile()
+        {
+            Savapi.Initialize(1, ProtectionCloud.Disabled);
+            var files = Enumerable.Range(0, 6).Select(i => NewFile(Path.Combine("d", "f" + i + ".txt"), i == 3 ? Pattern : "text " + i)).ToList();
+
+            var queue = new BlockingCollection<string>();
+            var agent = new ScannerAgent(queue, Savapi.CreateScanner());
+            var agentAnswers = Collect(agent.Scanner);
+            string firstBytes = null;
+            ((Scanner)agent.Scanner).OnPreScan += (sender, e) =>
+            {
+                var buffer = new byte[4];
+                e.FileStream.Seek(0, SeekOrigin.Begin);
+                e.FileStream.Read(buffer, 4);
+                firstBytes = System.Text.Encoding.ASCII.GetString(buffer) + e.FileStream.Size + e.FileStream.Position;
+            };
+            agent.Start();
+            queue.Add(files[0]);
+            queue.Add(ScannerAgent.StopTag);
+            agent.Dispose();
+            Assert.Equal(ScanStatus.Clean, agentAnswers[files[0]].ScanAnswer);
+            Assert.Equal("text64", firstBytes);
+
+            using (var pool = new ScannerPool(3))
+            {
+                var answers = Collect(pool);
+                pool.Options.ArchiveMaxSize = 5;
+                Assert.Equal(5u, pool.Options.ArchiveMaxSize);
+                pool.ScanDirectory(Path.Combine(folder, "d"), "*.txt");
+                Assert.Equal(6, answers.Count);
+                Assert.Equal("Test/Harmless.Pattern", answers[files[3]].MalwareInfo.Name);
+            }
+        }
     }
 }
