@@ -315,7 +315,7 @@ namespace SavapiHelper
                     }
                     else
                     {
-                        scanner.ScanDirectory(folderPath);
+                        scanner.ScanDirectory(folderPath, "*");
                     }
                 }
             }
