@@ -444,12 +444,25 @@ namespace SavapiHelper
         }
         private void OnReportError(object sender, SavapiNET.ErrorEventArgs e)
         {
+            LastOccuredError = e.Exception?.Message;
         }
         private void OnReportFileStatus(object sender, FileStatusEventArgs e)
         {
+            var status = e.FileStatusData;
+            lock (lockReport)
+            {
+                filesScanned++;
+                HistoryFile.TotalScanned++;
+                if (status.ScanAnswer == ScanStatus.Malware)
+                    HistoryFile.IssueFiles.Add(CreateFileStatusDataSer(status.ScanAnswer, status.FileDetails.Name, status.MalwareInfo.Name, status.MalwareInfo.Type, status.MalwareInfo.Message));
+            }
         }
         private void OnEngineReloadedEvent(object sender, ReloadEngineEventArgs e)
         {
+            if (e.ReloadEvent == ReloadEvent.ReloadStarted)
+                CurrentAvState = AppState.ReloadingEngine;
+            else if (e.ReloadEvent == ReloadEvent.SignalReloadDone)
+                CurrentAvState = AppState.ReloadEngineEnded;
         }
         private void Savapi_OnLoggerMessage(object sender, LoggerEventArgs e)
         {

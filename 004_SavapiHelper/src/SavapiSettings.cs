@@ -15,14 +15,16 @@ namespace SavapiHelper
     /// </summary>
     public class SavapiSettings
     {
-        private readonly Settings settings = new Settings(Path.Combine(Helper.DocumentsFolder, "savapi.settings"));
+        private static readonly string SettingsFile = Path.Combine(Helper.DocumentsFolder, "savapi.settings");
+        private readonly Settings settings = new Settings(SettingsFile);
         private readonly SavapiOptions engine;
 
         public SavapiSettings(Scanner scanner)
         {
             engine = scanner.Options;
             VdfVersion = engine.VdfVersion;
-            settings.Load();
+            if (File.Exists(SettingsFile))
+                settings.Load();
             ScanArchive = Read(nameof(ScanArchive), engine.ScanArchive);
             ScanProgress = Read(nameof(ScanProgress), engine.ScanProgress);
             ArchiveMaxCount = Read(nameof(ArchiveMaxCount), engine.ArchiveMaxCount);

@@ -7,6 +7,30 @@ namespace Setup
     {
         public const string LabelName = "Security";
         public const string LabelNameNoSpace = "Security";
+
+        /// <summary>
+        /// The label's servers and marks, kept in label.settings in the documents folder; the
+        /// servers point at this machine unless set there.
+        /// </summary>
+        internal static Util.Settings Label
+        {
+            get
+            {
+                var file = Path.Combine(Helper.DocumentsFolder, "label.settings");
+                var settings = new Util.Settings(file);
+                if (File.Exists(file))
+                    settings.Load();
+                return settings;
+            }
+        }
+
+        public static string BackofficeLink => Label.Get("BackofficeLink", "http://127.0.0.1:8731/backoffice");
+        public static string LicenseLink => Label.Get("LicenseLink", "http://127.0.0.1:8731/license");
+
+        public static string GetCustom1Key()
+        {
+            return Label.Get("Custom1", string.Empty);
+        }
     }
 
     public static class Helper
@@ -23,5 +47,20 @@ namespace Setup
                 return folder;
             }
         }
+
+        /// <summary>
+        /// The licence key the user registered, or null before one is.
+        /// </summary>
+        public static object RegisteredKey
+        {
+            get
+            {
+                return LabelSetup.Label.Get("RegisteredKey");
+            }
+        }
+
+        public static string ComputerId => Environment.MachineName;
+
+        public static string VersionString => (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Helper).Assembly).GetName().Version.ToString();
     }
 }
