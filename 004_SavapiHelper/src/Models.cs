@@ -105,9 +105,6 @@ namespace SavapiHelper
             Directory.CreateDirectory(folder);
         }
 
-        public List<HistoryFile> Items => Directory.GetFiles(folder, "*.json").OrderBy(f => f)
-            .Select(f => Serializer.DeserializeObject<HistoryFile>(File.ReadAllText(f))).ToList();
-
         public void Add(HistoryFile historyFile)
         {
             lock (unsaved)

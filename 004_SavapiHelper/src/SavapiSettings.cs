@@ -17,11 +17,10 @@ namespace SavapiHelper
     {
         private static readonly string SettingsFile = Path.Combine(Helper.DocumentsFolder, "savapi.settings");
         private readonly Settings settings = new Settings(SettingsFile);
-        private readonly SavapiOptions engine;
 
         public SavapiSettings(Scanner scanner)
         {
-            engine = scanner.Options;
+            var engine = scanner.Options;
             VdfVersion = engine.VdfVersion;
             if (File.Exists(SettingsFile))
                 settings.Load();
