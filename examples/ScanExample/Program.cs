@@ -3,10 +3,13 @@ using System.IO;
 using System.Threading;
 using SavapiHelper;
 using SavapiNET;
+using static SavapiHelper.SavapiScanner;
 
 // Initialises the suite's scanner (engine files from the MotifLib folder beside this program),
 // runs a custom scan of the folder given on the command line, prints the states and the
-// findings, cleans the first finding into the quarantine, and tries the licence renewal.
+// findings, cleans the first finding into the quarantine, deletes the second, turns on-access on and
+// writes an infected file into the watched folder (SAVAPI_STUB_ONACCESS_DIR, when it is set),
+// and tries the licence renewal.
 class Program
 {
     static void Main(string[] args)
@@ -35,6 +38,29 @@ class Program
             var first = SavapiScanner.HistoryFile.IssueFiles[0];
             SavapiScanner.CleanFile(first);
             Console.WriteLine("cleaned: {0} {1}, still there: {2}", first.FileDetails.Name, first.CleanResult, File.Exists(first.FileDetails.Name));
+        }
+        if (SavapiScanner.HistoryFile.IssueFiles.Count > 1)
+        {
+            var second = SavapiScanner.HistoryFile.IssueFiles[1];
+            second.Action = CleanAction.Delete;
+            SavapiScanner.CleanFile(second);
+            Console.WriteLine("deleted: {0}, still there: {1}", second.FileDetails.Name, File.Exists(second.FileDetails.Name));
+        }
+        Console.WriteLine("quarantine: " + SavapiScanner.Quarantine.Items.Count);
+        var watched = Environment.GetEnvironmentVariable("SAVAPI_STUB_ONACCESS_DIR");
+        if (watched != null)
+        {
+            var threat = new ManualResetEvent(false);
+            SavapiScanner.ApThreatFound += data =>
+            {
+                Console.WriteLine("on-access threat: {0} {1}", data.FileDetails.Name, data.MalwareInfo.Name);
+                threat.Set();
+            };
+            Console.WriteLine("on-access started: " + SavapiScanner.OaScanner());
+            File.WriteAllText(Path.Combine(watched, "written.txt"), "SECURITY-SUITE-HARMLESS-TEST-PATTERN");
+            Console.WriteLine("threat reported: " + threat.WaitOne(5000));
+            SavapiScanner.StopOaScan();
+            Console.WriteLine("quarantine: " + SavapiScanner.Quarantine.Items.Count);
         }
         SavapiScanner.LicenseErrorExpired(true);
         Console.WriteLine("licence expired: " + Global.LicenseExpired);

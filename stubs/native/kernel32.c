@@ -1,7 +1,11 @@
 /* Stand-in for the Windows kernel32.dll calls the suite makes, on Linux terms:
  * LoadLibrary -> dlopen (backslashes read as slashes), FreeLibrary -> dlclose, and the WOW64
- * file system redirection calls, which have nothing to redirect here and succeed. */
+ * file system redirection calls, which have nothing to redirect here and succeed; MoveFileEx with
+ * MOVEFILE_DELAY_UNTIL_REBOOT records the pending operation, as Windows does in the registry's
+ * PendingFileRenameOperations, one "from|to" line per call in ~/.PendingFileRenameOperations. */
 #include <dlfcn.h>
+#include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -31,4 +35,53 @@ int Wow64DisableWow64FsRedirection(void **oldValue)
 int Wow64RevertWow64FsRedirection(void *oldValue)
 {
     return 1;
+}
+
+static char *Utf8(const uint16_t *text)
+{
+    if (text == NULL)
+        return strdup("");
+    size_t length = 0;
+    while (text[length])
+        length++;
+    char *result = malloc(length * 3 + 1), *out = result;
+    for (size_t i = 0; i < length; i++)
+    {
+        uint16_t c = text[i];
+        if (c < 0x80)
+            *out++ = (char)c;
+        else if (c < 0x800)
+        {
+            *out++ = (char)(0xC0 | (c >> 6));
+            *out++ = (char)(0x80 | (c & 0x3F));
+        }
+        else
+        {
+            *out++ = (char)(0xE0 | (c >> 12));
+            *out++ = (char)(0x80 | ((c >> 6) & 0x3F));
+            *out++ = (char)(0x80 | (c & 0x3F));
+        }
+    }
+    *out = 0;
+    return result;
+}
+
+int MoveFileEx(const uint16_t *existingFileName, const uint16_t *newFileName, int flags)
+{
+    const int delayUntilReboot = 4;
+    char *from = Utf8(existingFileName), *to = Utf8(newFileName);
+    int done = 0;
+    if (flags & delayUntilReboot)
+    {
+        char pending[4096];
+        snprintf(pending, sizeof pending, "%s/.PendingFileRenameOperations", getenv("HOME") ? getenv("HOME") : ".");
+        FILE *file = fopen(pending, "a");
+        if (file != NULL)
+            done = fprintf(file, "%s|%s\n", from, to) > 0 && fclose(file) == 0;
+    }
+    else
+        done = (newFileName == NULL ? remove(from) : rename(from, to)) == 0;
+    free(from);
+    free(to);
+    return done;
 }
