@@ -40,13 +40,8 @@ namespace Security.Tests
             return path;
         }
 
-        [Fact]
-        public void ManualScanRecordsFindingsAndCleaningActsAndWritesHistory()
+        private static List<AppState> Scan(string folders, Action<SavapiScanner, AppState> onState)
         {
-            var quarantined = NewFile("quarantined.txt", Pattern);
-            var deleted = NewFile("deleted.txt", Pattern);
-            var ignored = NewFile("ignored.txt", Pattern);
-            NewFile("clean.txt", "clean");
             var scanner = new SavapiScanner(null);
             scanner.InitializeSavapi();
             var states = new List<AppState>();
@@ -54,15 +49,42 @@ namespace Security.Tests
             scanner.SavapiStateChanged += (sender, state) =>
             {
                 states.Add(state);
+                onState?.Invoke(scanner, state);
                 if (state == AppState.Started)
                     done.Set();
             };
-            File.WriteAllText(ScanFolderListFile, folder);
+            File.WriteAllText(ScanFolderListFile, folders);
             SavapiScanner.ScanType = ScanTypes.Custom;
             RunType = RunTypes.Manual;
             scanner.StartScan();
-
             Assert.True(done.WaitOne(20000));
+            return states;
+        }
+
+        [Fact]
+        public void AnAbortedScanStopsAndFindsNothing()
+        {
+            NewFile("infected.txt", Pattern);
+            Scan(folder + "\n" + folder, (scanner, state) =>
+            {
+                if (state == AppState.ScanStarted)
+                    scanner.AbortScan();
+            });
+
+            Assert.Equal(0, SavapiScanner.HistoryFile.TotalScanned);
+            Assert.Empty(SavapiScanner.HistoryFile.IssueFiles);
+        }
+
+        [Fact]
+        public void ManualScanRecordsFindingsAndCleaningActsAndWritesHistory()
+        {
+            var quarantined = NewFile("quarantined.txt", Pattern);
+            var deleted = NewFile("deleted.txt", Pattern);
+            var ignored = NewFile("ignored.txt", Pattern);
+            NewFile("clean.txt", "clean");
+            NewFile("skipped.dat", Pattern);
+            var states = Scan(folder + "|*.txt", null);
+
             Assert.Equal(new List<AppState> { AppState.ScannerInitialized, AppState.ScanStarted, AppState.ScanFinished, AppState.Started }, states);
             Assert.Equal(4, SavapiScanner.HistoryFile.TotalScanned);
             var issues = SavapiScanner.HistoryFile.IssueFiles.ToDictionary(issue => issue.FileDetails.Name);
