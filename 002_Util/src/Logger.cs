@@ -23,6 +23,15 @@ namespace Util
             }
         }
 
+        public static void Close()
+        {
+            lock (Lock)
+            {
+                _writer?.Dispose();
+                _writer = null;
+            }
+        }
+
         public static void Write(string message, bool withTime = true)
         {
             lock (Lock)

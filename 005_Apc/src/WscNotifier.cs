@@ -750,7 +750,7 @@ namespace Apc
 
         private static void Upd_UpdateFinished(object sender, UpdateFinishedEventArgs e)
         {
-            
+            UpdateAvailable = e.UpdateAvailable;
         }
     }
 }

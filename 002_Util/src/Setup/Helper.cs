@@ -26,6 +26,8 @@ namespace Setup
 
         public static string BackofficeLink => Label.Get("BackofficeLink", "http://127.0.0.1:8731/backoffice");
         public static string LicenseLink => Label.Get("LicenseLink", "http://127.0.0.1:8731/license");
+        /// <summary>Where the newest definitions (VDF) version is published, as plain text.</summary>
+        public static string UpdateLink => Label.Get("UpdateLink", "http://127.0.0.1:8731/update");
 
         public static string GetCustom1Key()
         {

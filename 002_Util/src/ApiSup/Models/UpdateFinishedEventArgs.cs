@@ -1,0 +1,9 @@
+using System;
+
+namespace ApiSup.Models
+{
+    public class UpdateFinishedEventArgs : EventArgs
+    {
+        public bool UpdateAvailable { get; set; }
+    }
+}

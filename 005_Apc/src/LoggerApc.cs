@@ -1,0 +1,6 @@
+namespace Apc
+{
+    public class LoggerApc : Util.LogFile<LoggerApc>
+    {
+    }
+}
