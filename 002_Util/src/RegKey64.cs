@@ -48,7 +48,7 @@ namespace Util
             uint Reserved,
             RegistryValueKind dwType,
             IntPtr lpData,
-            ref uint cbData);
+            uint cbData);
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern int RegQueryInfoKey(
@@ -198,7 +198,7 @@ namespace Util
                         return; //value type not supported
                 }
                 var cbData = (uint)length;
-                if (RegSetValueEx(hKey, valueName, 0, valueKind, lpData, ref cbData) != 0)
+                if (RegSetValueEx(hKey, valueName, 0, valueKind, lpData, cbData) != 0)
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }

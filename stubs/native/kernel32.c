@@ -8,6 +8,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include "utf16.h"
 
 void *LoadLibrary(const char *fileName)
 {
@@ -35,35 +36,6 @@ int Wow64DisableWow64FsRedirection(void **oldValue)
 int Wow64RevertWow64FsRedirection(void *oldValue)
 {
     return 1;
-}
-
-static char *Utf8(const uint16_t *text)
-{
-    if (text == NULL)
-        return strdup("");
-    size_t length = 0;
-    while (text[length])
-        length++;
-    char *result = malloc(length * 3 + 1), *out = result;
-    for (size_t i = 0; i < length; i++)
-    {
-        uint16_t c = text[i];
-        if (c < 0x80)
-            *out++ = (char)c;
-        else if (c < 0x800)
-        {
-            *out++ = (char)(0xC0 | (c >> 6));
-            *out++ = (char)(0x80 | (c & 0x3F));
-        }
-        else
-        {
-            *out++ = (char)(0xE0 | (c >> 12));
-            *out++ = (char)(0x80 | ((c >> 6) & 0x3F));
-            *out++ = (char)(0x80 | (c & 0x3F));
-        }
-    }
-    *out = 0;
-    return result;
 }
 
 int MoveFileEx(const uint16_t *existingFileName, const uint16_t *newFileName, int flags)

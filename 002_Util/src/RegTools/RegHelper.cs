@@ -105,7 +105,7 @@ namespace Util.RegTools
             uint Reserved,
             Microsoft.Win32.RegistryValueKind dwType,
             IntPtr lpData,
-            ref uint cbData);
+            uint cbData);
 
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -460,7 +460,7 @@ namespace Util.RegTools
                         return;
                 }
                 uint size = (uint)bufSize;
-                int errorCode = RegSetValueEx(hKey, valueName, 0, valueKind, ptrBuf, ref size);
+                int errorCode = RegSetValueEx(hKey, valueName, 0, valueKind, ptrBuf, size);
                 if (errorCode != 0)
                     throw new System.ComponentModel.Win32Exception(errorCode);
 
@@ -819,8 +819,8 @@ namespace Util.RegTools
 
         /// <summary>
         /// Reads bytes in pairs as UTF-16 chars in machine order. A zero char (both bytes zero)
-        /// closes the current string, and chars after the last zero char are dropped. For example,
-        /// "61,00,00,00,00,00" gives {"a", ""}.
+        /// closes the current string, and an empty string ends the list. For example,
+        /// "61,00,00,00,00,00" gives {"a"}.
         /// </summary>
         static string[] ParseMultiString(string byteArrayString)
         {
@@ -844,6 +844,8 @@ namespace Util.RegTools
                         iArr = 0;
                         if (b[0] + b[1] == 0)
                         {
+                            if (sb2.Length == 0)
+                                break;
                             arr.Add(sb2.ToString());
                             sb2.Length = 0;
                         }
@@ -858,8 +860,8 @@ namespace Util.RegTools
         }
 
         /// <summary>
-        /// Uses the same pairing as ParseMultiString but keeps every char, including NULs. For
-        /// example, "41,00,42,00" gives "AB".
+        /// Uses the same pairing as ParseMultiString and drops the terminating NULs. For example,
+        /// "41,00,42,00,00,00" gives "AB".
         /// </summary>
         static string ParseExpandString(string byteArrayString)
         {
@@ -884,7 +886,7 @@ namespace Util.RegTools
                     }
                 }
             }
-            return sb2.ToString();
+            return sb2.ToString().TrimEnd('\0');
 
         }
     }
