@@ -6,6 +6,12 @@ namespace Util
 {
     public static class Extension
     {
+        public static void AddIfUnique<T>(this List<T> list, T item)
+        {
+            if (!list.Contains(item))
+                list.Add(item);
+        }
+
         public static System.Security.SecureString ToSecureString(this string s)
         {
             var result = new System.Security.SecureString();

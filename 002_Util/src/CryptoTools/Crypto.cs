@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -32,9 +33,9 @@ namespace Util.CryptoTools
             return result.ToString();
         }
 
-        internal static byte[] NewSalt()
+        internal static byte[] NewSalt(int length = 16)
         {
-            var salt = new byte[16];
+            var salt = new byte[length];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
             return salt;
         }
@@ -51,11 +52,12 @@ namespace Util.CryptoTools
         }
 
         /// <summary>
-        /// Base64 of a random salt followed by the AES cipher text.
+        /// Base64 of a random 8-byte salt followed by the AES cipher text; short, as the vault's
+        /// rescue trailer holds four of them in at most 255 bytes.
         /// </summary>
         public static string EncryptStringAes(string plainText)
         {
-            var salt = NewSalt();
+            var salt = NewSalt(8);
             using (var aes = CreateAes(Secret, salt))
             using (var output = new MemoryStream())
             {
@@ -69,10 +71,49 @@ namespace Util.CryptoTools
             }
         }
 
+        /// <summary>
+        /// The text encrypted as CryptoJS encrypts with a passphrase: Base64 of "Salted__", an
+        /// 8-byte salt and the AES-256-CBC cipher text, key and IV derived with OpenSSL's
+        /// EVP_BytesToKey (MD5).
+        /// </summary>
+        public static string EncryptStringAES_CryptoJS_Formated(string plainText)
+        {
+            var salt = NewSalt(8);
+            var derived = new byte[48];
+            var block = new byte[0];
+            using (var md5 = MD5.Create())
+            {
+                var secret = Encoding.UTF8.GetBytes(Secret);
+                for (var filled = 0; filled < derived.Length; filled += block.Length)
+                {
+                    var input = new byte[block.Length + secret.Length + salt.Length];
+                    block.CopyTo(input, 0);
+                    secret.CopyTo(input, block.Length);
+                    salt.CopyTo(input, block.Length + secret.Length);
+                    block = md5.ComputeHash(input);
+                    Array.Copy(block, 0, derived, filled, Math.Min(block.Length, derived.Length - filled));
+                }
+            }
+            using (var aes = Aes.Create())
+            using (var output = new MemoryStream())
+            {
+                aes.Key = derived.Take(32).ToArray();
+                aes.IV = derived.Skip(32).ToArray();
+                output.Write(Encoding.ASCII.GetBytes("Salted__"), 0, 8);
+                output.Write(salt, 0, salt.Length);
+                using (var crypto = new CryptoStream(output, aes.CreateEncryptor(), CryptoStreamMode.Write))
+                {
+                    var bytes = Encoding.UTF8.GetBytes(plainText ?? string.Empty);
+                    crypto.Write(bytes, 0, bytes.Length);
+                }
+                return Convert.ToBase64String(output.ToArray());
+            }
+        }
+
         public static string DecryptStringAes(string cipherText)
         {
             var data = Convert.FromBase64String(cipherText);
-            var salt = new byte[16];
+            var salt = new byte[8];
             Array.Copy(data, salt, salt.Length);
             using (var aes = CreateAes(Secret, salt))
             using (var decryptor = aes.CreateDecryptor())

@@ -63,6 +63,28 @@ namespace Setup
 
         public static string ComputerId => Environment.MachineName;
 
+        /// <summary>
+        /// Where the privacy scanners keep their reports, under the documents folder; created when
+        /// missing.
+        /// </summary>
+        public static string DocumentsFolderReport => Directory.CreateDirectory(Path.Combine(DocumentsFolder, "Reports")).FullName;
+
+        /// <summary>
+        /// The files that could not be deleted, one path a line; the temp files scanner retries
+        /// and then skips them.
+        /// </summary>
+        public static string BlacklistPath => Path.Combine(DocumentsFolder, "blacklist.txt");
+
+        public static void WriteBlacklistFile(string path)
+        {
+            File.AppendAllText(BlacklistPath, path + Environment.NewLine);
+        }
+
+        public static void WriteLog(string message)
+        {
+            Util.Logger.Write(message);
+        }
+
         public static string VersionString => (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Helper).Assembly).GetName().Version.ToString();
     }
 }

@@ -46,7 +46,7 @@ namespace Alvolia.Manager
         /// &lt;LocalAppData&gt;\&lt;LabelNameNoSpace&gt;\&lt;LabelNameNoSpace&gt;_Store.dll. Open,
         /// CreateDatabase, the rescue-data reader and MakeBackup all work on this one path.
         /// </summary>
-        public static string DatabaseFile => Path.Combine(LocalAppData, LabelSetup.LabelNameNoSpace + "\\" + LabelSetup.LabelNameNoSpace + "_Store.dll");
+        public static string DatabaseFile => Path.Combine(LocalAppData, LabelSetup.LabelNameNoSpace, LabelSetup.LabelNameNoSpace + "_Store.dll");
 
         public static string BackupDatabaseFile
         {
@@ -54,9 +54,9 @@ namespace Alvolia.Manager
             {
                 // Reading this property creates the backup folder as a side effect, so File.Create
                 // in MakeBackup never fails on a missing directory.
-                var backupFolder = Path.Combine(LocalAppData, LabelSetup.LabelNameNoSpace + "\\Backup");
+                var backupFolder = Path.Combine(LocalAppData, LabelSetup.LabelNameNoSpace, "Backup");
                 if (!Directory.Exists(backupFolder)) Directory.CreateDirectory(backupFolder);
-                return Path.Combine(LocalAppData, LabelSetup.LabelNameNoSpace + "\\Backup\\" + LabelSetup.LabelNameNoSpace + "_Store.dll");
+                return Path.Combine(backupFolder, LabelSetup.LabelNameNoSpace + "_Store.dll");
             }
         }
 
@@ -566,6 +566,7 @@ namespace Alvolia.Manager
                 string connectionString =
                     $"Data Source={databaseFile};Version=3;Password={password};foreign keys = true";
                 _sqlCon = new SQLiteConnection(connectionString);
+                _databaseFile = databaseFile;
                 _sqlCon.Open();
 
                 using (var cmd = _sqlCon.CreateCommand())
@@ -577,7 +578,6 @@ namespace Alvolia.Manager
                     // _deletedCategoryId at 0 when there is no bin.
                     object result = cmd.ExecuteScalar();
                     _password = password;
-                    _databaseFile = databaseFile;
                     if (result != DBNull.Value)
                     {
                         _deletedCategoryId = Convert.ToInt32(result);
@@ -694,8 +694,8 @@ namespace Alvolia.Manager
 
             var ask = string.IsNullOrWhiteSpace(_databaseFile);
             Logger.Write("Close Database IsNullOrWhiteSpace(_databaseFile): "+ask);
-            // _databaseFile is set only after a successful Open, so a connection that never
-            // finished opening skips both the trailer write and the backup.
+            // _databaseFile is set once Open hands the file to SQLite, so an open that fails there
+            // (a wrong password) still writes back the trailer it stripped.
             if (ask) return true;
 
             try
