@@ -14,7 +14,7 @@ namespace Alvolia
     public abstract class Scanner
     {
         public event ScannerItemCollectedDelegate ItemCollected;
-        public int EventOnEvery = 10;
+        public int EventOnEvery = 1;
         public int No;
         public List<string> ExcludedList = new List<string>();
         private CancellationTokenSource _cts;
