@@ -9,6 +9,7 @@ using Process = System.Diagnostics.Process;
 using Util;
 using Util.QuarantineFiles;
 using ApiSup.Models;
+using Setup;
 
 namespace CustomAction
 {
@@ -298,8 +299,8 @@ namespace CustomAction
                             passCount = _passwordSession.GetTotalRecordCount();
                         session.Log("CUSTOMACTIONBYP --- Custom Action PasswordManager count: " + passCount);
                         // Close runs whether or not Open succeeded, and before the count is
-                        // checked.
-                        var closed = _passwordSession.Close(true, true);
+                        // checked. It writes back the rescue trailer that Open took off the file.
+                        var closed = _passwordSession.Close(false, true);
                         session.Log("CUSTOMACTIONBYP --- Custom Action PasswordManager Closed?: " + closed);
                         if (passCount == 0)
                         {

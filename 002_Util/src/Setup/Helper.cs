@@ -85,6 +85,21 @@ namespace Setup
             Util.Logger.Write(message);
         }
 
+        /// <summary>
+        /// The files vault's folder under the documents folder; created when missing.
+        /// </summary>
+        public static string QuarantineFolder => Directory.CreateDirectory(Path.Combine(DocumentsFolder, "Files Vault")).FullName;
+
+        /// <summary>
+        /// The language of the user's interface as its two-letter name ("fr", "de"), English when
+        /// the culture names none.
+        /// </summary>
+        public static string MyCultureInfo()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentUICulture;
+            return culture.Name == string.Empty ? "en" : culture.TwoLetterISOLanguageName;
+        }
+
         public static string VersionString => (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Helper).Assembly).GetName().Version.ToString();
     }
 }

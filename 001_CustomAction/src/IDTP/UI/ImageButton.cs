@@ -19,7 +19,7 @@ using Util;
 namespace IDTP.UI
 {
     [Description("Button which uses image as background for each of 4 states: normal, pressed, tracking and disabled.")]
-    public class ImageButton : PictureBox
+    public partial class ImageButton : PictureBox
     {
         private bool _isPressed;
         private bool _fitText;
@@ -379,8 +379,8 @@ namespace IDTP.UI
             {
                 using (var format = new StringFormat())
                 {
-                    format.Alignment = StringExtensions.ConvertContentAlignmentToHorizontalStringAlignment(_textAlignment);
-                    format.LineAlignment = StringExtensions.ConvertContentAlignmentToVerticalStringAlignment(_textAlignment);
+                    format.Alignment = Skin.ConvertContentAlignmentToHorizontalStringAlignment(_textAlignment);
+                    format.LineAlignment = Skin.ConvertContentAlignmentToVerticalStringAlignment(_textAlignment);
 
                     pe.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
                     pe.Graphics.DrawString(_text, _font, brush, rect, format);

@@ -21,7 +21,7 @@ namespace IDTP.UI
     /// Internal, so only this assembly can read or reassign the palette even though every member is
     /// public.
     /// </summary>
-    internal static class Skin
+    internal static partial class Skin
     {
         /// <summary>
         /// Three-argument Color.FromArgb makes each of these fully opaque, with alpha 255 and the
@@ -195,7 +195,7 @@ namespace IDTP.UI
         /// Two independent sets of border, channel and thumb colours, one with a 2 suffix; nothing
         /// in this class chooses between them, so callers pick a set by name.
         /// </summary>
-        public static class ScrollBar
+        public static partial class ScrollBar
         {
             public static Color BorderColor2 = Color.FromArgb(244, 245, 247);
             public static Color ChannelColor2 = Color.FromArgb(244, 245, 247);
@@ -278,7 +278,7 @@ namespace IDTP.UI
             public static Color ForeColorDisabled = LabelDisabledTextColor;
         }
 
-        public static class ComboBox
+        public static partial class ComboBox
         {
             public static Color BorderColor = GlobalTextColor;
         }
