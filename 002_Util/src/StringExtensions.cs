@@ -1,3 +1,8 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Security;
+using System.Xml;
+
 namespace Util
 {
     public static class StringExtensions
@@ -20,6 +25,35 @@ namespace Util
                 if (c == character) count++;
             }
             return count;
+        }
+
+        /// <summary>True when the list holds a string equal to value.</summary>
+        public static bool ContainsByContent(this IEnumerable<string> list, string value)
+        {
+            return list.Any(item => string.Equals(item, value));
+        }
+
+        /// <summary>
+        /// The address without its scheme, a leading "www." and a trailing '/', so the forms of one
+        /// site compare equal: "https://www.example.com/" gives "example.com".
+        /// </summary>
+        public static string TrimUrl(string url)
+        {
+            var scheme = url.IndexOf("://", System.StringComparison.Ordinal);
+            if (scheme >= 0) url = url.Substring(scheme + 3);
+            if (url.StartsWith("www.", System.StringComparison.OrdinalIgnoreCase)) url = url.Substring(4);
+            return url.TrimEnd('/');
+        }
+
+        /// <summary>The text without the characters that XML cannot hold.</summary>
+        public static string CleanInvalidXmlChars(this string value)
+        {
+            return new string(value.Where(XmlConvert.IsXmlChar).ToArray());
+        }
+
+        public static string EscapeXml(this string value)
+        {
+            return SecurityElement.Escape(value);
         }
     }
 }
