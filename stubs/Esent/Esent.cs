@@ -42,10 +42,7 @@ namespace Microsoft.Isam.Esent.Interop
     {
         public Instance(string name)
         {
-            Name = name;
         }
-
-        public string Name { get; }
 
         public void Init()
         {

@@ -29,13 +29,7 @@ namespace Security.Tests
             Directory.Delete(folder, true);
         }
 
-        private string NewFile(string path, string text)
-        {
-            path = Path.Combine(folder, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            return path;
-        }
+        private string NewFile(string path, string text) => TestFiles.Write(folder, path, text);
 
         private void Database(string path, string sql)
         {

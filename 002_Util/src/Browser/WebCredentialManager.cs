@@ -143,7 +143,11 @@ namespace Util.Browser
         public int GetWebCredentialsCount()
         {
             var count = 0;
-            ForEachItem((vault, address, item) => ++count > 0);
+            ForEachItem((vault, address, item) =>
+            {
+                count++;
+                return true;
+            });
             return count;
         }
 
