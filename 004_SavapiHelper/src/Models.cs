@@ -33,6 +33,10 @@ namespace SavapiHelper
     /// </summary>
     public class Quarantine : QuarantineFiles
     {
+        public Quarantine() : base(SavapiScanner.QuarantineFolder, null, null, null)
+        {
+        }
+
         public void Add(FoundIssuesFileStatusData data)
         {
             Add(data, 0, null, out _);

@@ -815,6 +815,8 @@ namespace SavapiHelper
         public static bool QuarantineFile(FoundIssuesFileStatusData data)
         {
             var filePath = data.FileDetails.Name;
+            if (Quarantine != null && !Quarantine.Items.Exists(item => item.OriginalPath == filePath))
+                Quarantine.Add(data);
             if (!FileOperation.SilentDelete(filePath))
             {
                 #region DeleteOnReboot

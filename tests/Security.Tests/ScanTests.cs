@@ -105,6 +105,11 @@ namespace Security.Tests
             Assert.False(File.Exists(deleted));
             Assert.True(File.Exists(ignored));
             Assert.Equal(historyBefore + 3, Directory.GetFiles(HistoryFolder).Length);
+
+            var saved = new Quarantine();
+            Assert.Equal(SavapiScanner.Quarantine.Items.Count, saved.Items.Count);
+            saved.Restore(Assert.Single(saved.Items, item => item.OriginalPath == quarantined));
+            Assert.Equal(Pattern, File.ReadAllText(quarantined));
         }
 
         [Fact]

@@ -88,6 +88,8 @@ namespace Util.QuarantineFiles
         {
             _destinationFolder = destinationFolder;
             _metadataFolder = Path.Combine(_destinationFolder, "metadata");
+            _items.Clear();
+            UpdateTotalsCounters();
 
             foreach (string file in Directory.GetFiles(destinationFolder))
             {
