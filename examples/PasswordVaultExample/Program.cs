@@ -11,7 +11,10 @@ class Program
     {
         string password = args[0], newPassword = args[1];
         var vault = new DatabaseDriver(new[] { "General", "Web" }, "Deleted", "Deleted items");
-        Console.WriteLine("open: {0} ({1})", vault.Open(password), DatabaseDriver.DatabaseFile);
+        var opened = vault.Open(password);
+        Console.WriteLine("open: {0} ({1})", opened, DatabaseDriver.DatabaseFile);
+        if (!opened)
+            return;
         vault.RescueEmail = "me@example.com";
         vault.Question = "First pet?";
         vault.Answer = "Rex";

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Alvolia.Manager;
+using Util.CryptoTools;
 using Xunit;
 
 namespace Security.Tests
@@ -36,11 +37,13 @@ namespace Security.Tests
         [Fact]
         public void KeepsRecordsAndRescueDataAcrossCloseAndReopen()
         {
-            Assert.True(vault.Open("pw"));
+            const string password = "twenty-char-password";
+            Assert.True(vault.Open(password));
             Assert.Equal(new[] { "General", "Web" }, vault.GetCategoryList().Select(c => c.Name));
-            vault.RescueEmail = "me@example.com";
-            vault.Question = "Pet?";
-            vault.Answer = "Rex";
+            var rescue = new[] { "thirty.characters@mail.example", "What was the name of your very first pet", "A twenty-char answer" };
+            vault.RescueEmail = rescue[0];
+            vault.Question = rescue[1];
+            vault.Answer = rescue[2];
             int work = vault.AddCategory("Work", "", 0);
             int mail = vault.AddCategory("Mail", "", work);
             vault.AddRecord(mail, "Webmail", "bob", "bob@example.com", "secret", "https://mail.example", "", "u", "p");
@@ -53,12 +56,13 @@ namespace Security.Tests
             Assert.Equal(0, vault.GetRecordCount(work));
             Assert.True(vault.Close());
 
-            Assert.True(DatabaseDriver.ReadRescueData(out _, out var email, out var question, out var answer, false) > 0);
-            Assert.Equal(new[] { "me@example.com", "Pet?", "Rex" }, new[] { email, question, answer });
+            Assert.True(DatabaseDriver.ReadRescueData(out var stored, out var email, out var question, out var answer, false) > 0);
+            Assert.Equal(new Crypto(0).Xor(password), stored);
+            Assert.Equal(rescue, new[] { email, question, answer });
             Assert.True(File.Exists(DatabaseDriver.BackupDatabaseFile));
-            Assert.True(vault.Open("pw"));
+            Assert.True(vault.Open(password));
             Assert.Equal(2, vault.GetTotalRecordCount());
-            Assert.Equal("me@example.com", vault.RescueEmail);
+            Assert.Equal(rescue[0], vault.RescueEmail);
         }
 
         [Fact]

@@ -20,15 +20,16 @@ namespace Util.CryptoTools
         }
 
         /// <summary>
-        /// Mixes each character with the key and gives the result as hex, so the same text and
-        /// seed always give the same printable key.
+        /// Mixes each UTF-8 byte of the text with the key and gives it as two hex digits, so the
+        /// same text and seed always give the same printable key.
         /// </summary>
         public string Xor(string text)
         {
-            var result = new StringBuilder(text.Length * 4);
-            for (var i = 0; i < text.Length; i++)
+            var bytes = Encoding.UTF8.GetBytes(text);
+            var result = new StringBuilder(bytes.Length * 2);
+            for (var i = 0; i < bytes.Length; i++)
             {
-                result.Append(((int)(text[i] ^ XorKey[(i + _seed) % XorKey.Length])).ToString("x4"));
+                result.Append(((byte)(bytes[i] ^ XorKey[(i + _seed) % XorKey.Length])).ToString("x2"));
             }
             return result.ToString();
         }
@@ -52,22 +53,16 @@ namespace Util.CryptoTools
         }
 
         /// <summary>
-        /// Base64 of a random 8-byte salt followed by the AES cipher text; short, as the vault's
-        /// rescue trailer holds four of them in at most 255 bytes.
+        /// Base64 of the AES cipher text, key and IV derived from the built-in secret; short, as
+        /// the vault's rescue trailer holds four of them in at most 255 bytes.
         /// </summary>
         public static string EncryptStringAes(string plainText)
         {
-            var salt = NewSalt(8);
-            using (var aes = CreateAes(Secret, salt))
-            using (var output = new MemoryStream())
+            using (var aes = CreateAes(Secret, KeySalt))
+            using (var encryptor = aes.CreateEncryptor())
             {
-                output.Write(salt, 0, salt.Length);
-                using (var crypto = new CryptoStream(output, aes.CreateEncryptor(), CryptoStreamMode.Write))
-                {
-                    var bytes = Encoding.UTF8.GetBytes(plainText ?? string.Empty);
-                    crypto.Write(bytes, 0, bytes.Length);
-                }
-                return Convert.ToBase64String(output.ToArray());
+                var bytes = Encoding.UTF8.GetBytes(plainText ?? string.Empty);
+                return Convert.ToBase64String(encryptor.TransformFinalBlock(bytes, 0, bytes.Length));
             }
         }
 
@@ -113,12 +108,10 @@ namespace Util.CryptoTools
         public static string DecryptStringAes(string cipherText)
         {
             var data = Convert.FromBase64String(cipherText);
-            var salt = new byte[8];
-            Array.Copy(data, salt, salt.Length);
-            using (var aes = CreateAes(Secret, salt))
+            using (var aes = CreateAes(Secret, KeySalt))
             using (var decryptor = aes.CreateDecryptor())
             {
-                return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, salt.Length, data.Length - salt.Length));
+                return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 0, data.Length));
             }
         }
     }
