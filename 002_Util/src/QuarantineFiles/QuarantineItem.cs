@@ -75,8 +75,10 @@ namespace Util.QuarantineFiles
     }
 
     /// <summary>
-    /// The vault's categories, kept in categories.bin in the vault folder: one line a category,
-    /// the encrypted name and the id split by ';'. A new vault starts with the default category.
+    /// The vault's categories, kept in categories.bin in the vault's metadata folder beside
+    /// items.bin (the vault's top folder is cleaned up and used for extracting): one line a
+    /// category, the encrypted name and the id split by ';'. A new vault starts with the default
+    /// category.
     /// </summary>
     public class QuarantineCategories
     {
@@ -86,7 +88,7 @@ namespace Util.QuarantineFiles
 
         public QuarantineCategories(string folder, string defaultCategory)
         {
-            var path = Path.Combine(folder, FileName);
+            var path = Path.Combine(folder, "metadata", FileName);
             if (File.Exists(path))
             {
                 foreach (var line in File.ReadAllLines(path))
@@ -100,6 +102,7 @@ namespace Util.QuarantineFiles
             List.Add(new QuarantineCategory { Id = 0, Name = defaultCategory ?? string.Empty });
             if (Directory.Exists(folder))
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllLines(path, List.ConvertAll(c => Crypto.EncryptStringAes(c.Name) + ";" + c.Id));
             }
         }
