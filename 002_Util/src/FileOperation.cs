@@ -10,9 +10,6 @@ namespace Util
     public static class FileOperation
     {
         /// <summary>
-        /// Deletes the file, answering false instead of throwing when it cannot.
-        /// </summary>
-        /// <summary>
         /// The processes that hold the file open, found through their open file descriptors
         /// (/proc/PID/fd), as far as this process may read them.
         /// </summary>
@@ -46,6 +43,9 @@ namespace Util
         [DllImport("libc", SetLastError = true)]
         private static extern int readlink(string path, StringBuilder buffer, int size);
 
+        /// <summary>
+        /// Deletes the file, answering false instead of throwing when it cannot.
+        /// </summary>
         public static bool SilentDelete(string path)
         {
             try

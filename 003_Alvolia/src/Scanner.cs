@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.IO;
 using System.Threading;
 
@@ -51,25 +50,10 @@ namespace Alvolia
     }
 
     /// <summary>
-    /// A chat program scanner: the databases and profiles it found, and how it opens them.
+    /// A chat program scanner.
     /// </summary>
     public abstract class ImScanner : Scanner
     {
-        public List<string> FoundFiles = new List<string>();
-        public List<string> FoundProfiles = new List<string>();
-
-        /// <summary>An unopened connection to the SQLite file.</summary>
-        protected static SQLiteConnection OpenConnection(string file)
-        {
-            return new SQLiteConnection("Data Source=" + file);
-        }
-
-        public override void Clear()
-        {
-            base.Clear();
-            FoundFiles.Clear();
-            FoundProfiles.Clear();
-        }
     }
 
     /// <summary>One finding as listed and reported: what it is and where.</summary>

@@ -15,8 +15,12 @@ class Program
         foreach (var pair in loaded.Table) Console.WriteLine($"setting {pair.Key} = {pair.Value}");
 
         Console.WriteLine($"object: {Serializer.DeserializeObject(args[1])}");
-        foreach (var pair in Serializer.DeserializeObjectDictionary(args[1]))
-            Console.WriteLine($"dictionary {pair.Key} = {pair.Value}");
+        var dictionary = Serializer.DeserializeObjectDictionary(args[1]);
+        if (dictionary == null)
+            Console.WriteLine("dictionary: none");
+        else
+            foreach (var pair in dictionary)
+                Console.WriteLine($"dictionary {pair.Key} = {pair.Value}");
 
         var secure = "s3cret".ToSecureString();
         Console.WriteLine($"secure string: {secure.Length} chars, back: {secure.ToInsecureString()}");

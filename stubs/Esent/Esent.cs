@@ -19,8 +19,8 @@ namespace Microsoft.Isam.Esent.Interop
     public enum AttachDatabaseGrbit { None }
     public enum OpenDatabaseGrbit { None, Exclusive }
     public enum CloseDatabaseGrbit { None }
-    public enum OpenTableGrbit { None, ReadOnly, Updatable }
-    public enum JET_prep { Insert, Replace, Cancel }
+    public enum OpenTableGrbit { ReadOnly, Updatable }
+    public enum JET_prep { Replace }
     public enum CommitTransactionGrbit { None }
 
     public struct JET_DBID
@@ -241,7 +241,7 @@ namespace Microsoft.Isam.Esent.Interop
 
         public static void JetPrepareUpdate(Session session, Table table, JET_prep prep)
         {
-            table.Update = prep == JET_prep.Replace ? new Dictionary<string, object>() : null;
+            table.Update = new Dictionary<string, object>();
         }
 
         public static void SetColumn(Session session, Table table, JET_COLUMNID column, string data, Encoding encoding)
