@@ -29,12 +29,6 @@ namespace Util
         {
             return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddTicks(microseconds * 10).ToLocalTime();
         }
-
-        /// <summary>Chrome (and WebKit) stamps count microseconds since 1601-01-01 UTC.</summary>
-        public static DateTime FromChromeTime(long microseconds)
-        {
-            return new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddTicks(microseconds * 10).ToLocalTime();
-        }
     }
 
     public static class PathExtensions

@@ -89,9 +89,6 @@ namespace Util
                     catch (IOException)
                     {
                         Thread.Sleep(200);
-                    }
-                    finally
-                    {
                         --count;
                     }
                 }
@@ -131,9 +128,6 @@ namespace Util
                     catch (IOException)
                     {
                         Thread.Sleep(200);
-                    }
-                    finally
-                    {
                         --count;
                     }
                 }

@@ -72,7 +72,7 @@ class Program
         // The web cache: the ESENT stand-in keeps each table as an SQLite table.
         Edge.TempFilePath = Path.Combine(data, "WebCacheV01.dat");
         File.Delete(Edge.TempFilePath);
-        long now = (DateTime.UtcNow - new DateTime(1601, 1, 1)).Ticks / 10;
+        long now = DateTime.Now.ToFileTime();
         using (var connection = new SQLiteConnection("Data Source=" + Edge.TempFilePath))
         {
             connection.Open();

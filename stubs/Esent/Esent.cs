@@ -239,8 +239,11 @@ namespace Microsoft.Isam.Esent.Interop
                 command.ExecuteNonQuery();
         }
 
+        /// <summary>As in ESENT, an update is prepared only inside a transaction.</summary>
         public static void JetPrepareUpdate(Session session, Table table, JET_prep prep)
         {
+            if (session.Transaction == null)
+                throw new InvalidOperationException("Not in a transaction");
             table.Update = new Dictionary<string, object>();
         }
 

@@ -44,6 +44,7 @@ namespace Security.Tests
             Assert.Empty(none);
 
             Edge.TempFilePath = NewFile("WebCacheV01.dat", "");
+            var visited = new DateTime(2024, 5, 1, 12, 0, 0);
             using (var connection = new SQLiteConnection("Data Source=" + Edge.TempFilePath))
             {
                 connection.Open();
@@ -51,7 +52,7 @@ namespace Security.Tests
                     "create table Containers (ContainerId, Name, LastAccessTime);" +
                     "insert into Containers values (1, 'History', 0), (2, 'Content', 0);" +
                     "create table Container_1 (EntryId, Url, AccessedTime);" +
-                    "insert into Container_1 values (1, 'Visited: me@https://a.example/', 0), (2, 'Visited: me@https://b.example/', 0)," +
+                    $"insert into Container_1 values (1, 'Visited: me@https://a.example/', {visited.ToFileTime()}), (2, 'Visited: me@https://b.example/', 0)," +
                     " (3, 'Visited: me@https://a.example/', 0), (4, 'Visited: me@file:///c.txt', 0);" +
                     "create table Container_2 (EntryId, Url, AccessedTime);" +
                     "insert into Container_2 values (5, 'Visited: me@https://d.example/', 0);", connection).ExecuteNonQuery();
@@ -61,6 +62,7 @@ namespace Security.Tests
             Assert.True(edge.GetHistory(out var urls, null));
             Assert.Equal(new[] { "https://a.example/", "https://b.example/" }, urls.Select(url => url.Url));
             Assert.Equal(found, urls.Select(url => url.Url));
+            Assert.Equal(visited, urls[0].Date);
             Assert.Equal(3, edge.GetHistoryCount());
 
             urls[0].Checked = true;

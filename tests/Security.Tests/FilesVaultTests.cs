@@ -78,6 +78,24 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void LockedFileInAFolderIsSkippedAndTheOthersAreEncrypted()
+        {
+            var folder = NewFolder();
+            var source = Directory.CreateDirectory(Path.Combine(folder, "letters")).FullName;
+            for (var i = 0; i < 3; i++)
+                File.WriteAllText(Path.Combine(source, i + ".txt"), "letter " + i);
+            var locked = Directory.GetFiles(source)[0];
+            var vault = NewVault(folder);
+
+            System.Collections.Generic.List<string> skipped;
+            using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+                vault.AddFolder(source, 0, null, out skipped);
+
+            Assert.Equal(locked, skipped.Single());
+            Assert.Equal(2, vault.Items.Count(item => item.Option == ItemType.File));
+        }
+
+        [Fact]
         public void ExcludedPathStaysOut()
         {
             var folder = NewFolder();

@@ -213,7 +213,7 @@ namespace Util.Browser
                                         {
                                             // When AccessedTime is missing, the entry keeps the
                                             // current time as its date.
-                                            dateAdded = Time.FromChromeTime(accessedTime.Value);
+                                            dateAdded = DateTime.FromFileTime(accessedTime.Value);
                                         }
                                         if (url.StartsWith("Visited"))
                                         {
@@ -929,8 +929,8 @@ namespace Util.Browser
                                             // count.
                                             if (string.Equals(replaceUrl, oldUrl, StringComparison.InvariantCultureIgnoreCase))
                                             {
-                                                Api.JetPrepareUpdate(session, table, JET_prep.Replace);
                                                 Api.JetBeginTransaction(session);
+                                                Api.JetPrepareUpdate(session, table, JET_prep.Replace);
                                                 // The rewrite keeps the original "Visited: " prefix
                                                 // and profile and swaps only the address. The
                                                 // trailing '\0' characters trimmed from oldUrl are

@@ -389,7 +389,7 @@ namespace Util.QuarantineFiles
             {
                 OriginalName = name,
                 OriginalPath = originalPath,
-                OriginalSize = categoryIndex,
+                OriginalSize = 0,
                 QuarantinePath = destinationFolder,
                 RealFilePath = realPath,
                 Type = FolderType,
@@ -413,10 +413,19 @@ namespace Util.QuarantineFiles
                 foreach (var file in filesToEncrypt)
                 {
                     byte[] hash = null;
-                    using (MD5 md5 = MD5.Create())
-                    using (FileStream inFile = File.OpenRead(file))
+                    try
                     {
-                        hash = md5.ComputeHash(inFile);
+                        using (MD5 md5 = MD5.Create())
+                        using (FileStream inFile = File.OpenRead(file))
+                        {
+                            hash = md5.ComputeHash(inFile);
+                        }
+                    }
+                    catch
+                    {
+                        //Could not open file (Locked Files, etc.)
+                        skipped.Add(file);
+                        continue;
                     }
 
                     var fileInfo = new FileInfo(file);
@@ -524,6 +533,7 @@ namespace Util.QuarantineFiles
                 }
 
                 _items.Remove(item);
+                SerializeItems();
             }
             catch (Exception exc)
             {
@@ -613,7 +623,7 @@ namespace Util.QuarantineFiles
             string path = Path.Combine(_destinationFolder, item.OriginalName);
 
             using (var inFile = new FileStream(item.RealFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
-            using (var outFile = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            using (var outFile = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
             {
                 using (var fileCrypto = new CryptoTools.FileCrypto())
                 {
@@ -907,6 +917,7 @@ namespace Util.QuarantineFiles
                 }
 
                 _items.Remove(item);
+                SerializeItems();
             }
             catch (Exception exc)
             {
@@ -979,7 +990,7 @@ namespace Util.QuarantineFiles
             List<string> old_ids = new List<string>();
             List<string> new_ids = new List<string>();
 
-            QuarantineCategories safeCopy = _categories;
+            List<QuarantineCategory> safeCopy = new List<QuarantineCategory>(_categories.List);
 
             try
             {
@@ -1046,9 +1057,10 @@ namespace Util.QuarantineFiles
                                 }
                             }
 
-                            while (File.Exists(destination))
+                            var attempts = 20;
+                            while (File.Exists(destination) && !FileOperation.SilentDelete(destination) && (--attempts > 0))
                             {
-                                FileOperation.SilentDelete(destination);
+                                System.Threading.Thread.Sleep(100);
                             }
                             break;
                         }
@@ -1149,9 +1161,10 @@ namespace Util.QuarantineFiles
                                 _items.AddRange(q_items);
                             }
 
-                            while (File.Exists(destination))
+                            var attempts = 20;
+                            while (File.Exists(destination) && !FileOperation.SilentDelete(destination) && (--attempts > 0))
                             {
-                                FileOperation.SilentDelete(destination);
+                                System.Threading.Thread.Sleep(100);
                             }
                             break;
                         }
@@ -1207,7 +1220,8 @@ namespace Util.QuarantineFiles
             //No files added to our Files vault, revert.
             if (extractedFiles.Count == 0)
             {
-                _categories = safeCopy;
+                _categories.List.Clear();
+                _categories.List.AddRange(safeCopy);
             }
 
             return extractedFiles;
