@@ -21,7 +21,7 @@ namespace Util
 
         #region interop
 
-        [DllImport("Advapi32.dll")]
+        [DllImport("Advapi32.dll", CharSet = CharSet.Unicode)]
         private static extern int RegOpenKeyEx(
             UIntPtr hKey,
             string lpSubKey,
@@ -198,9 +198,10 @@ namespace Util
                         return; //value type not supported
                 }
                 var cbData = (uint)length;
-                if (RegSetValueEx(hKey, valueName, 0, valueKind, lpData, cbData) != 0)
+                var error = RegSetValueEx(hKey, valueName, 0, valueKind, lpData, cbData);
+                if (error != 0)
                 {
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                    throw new Win32Exception(error);
                 }
             }
             finally
@@ -218,9 +219,10 @@ namespace Util
         internal static void SetRegKey(UIntPtr inHive, string inKeyName, RegSAM in32or64key, string valueName, RegistryValueKind valueKind, object value)
         {
             var hkResult = UIntPtr.Zero;
-            if (RegOpenKeyEx(inHive, inKeyName, 0, KEY_WRITE | (int)in32or64key, out hkResult) != 0)
+            var error = RegOpenKeyEx(inHive, inKeyName, 0, KEY_WRITE | (int)in32or64key, out hkResult);
+            if (error != 0)
             {
-                throw new Win32Exception(Marshal.GetLastWin32Error());
+                throw new Win32Exception(error);
             }
             try
             {
@@ -279,6 +281,8 @@ namespace Util
             if (RegQueryInfoKey(_hKey, _lpClass, ref _classLength, IntPtr.Zero, out _subKeyCount, out _maxSubKeyLen, out _maxClassLen, out _valueCount, out _maxValueNameLen, out _maxValueLen, IntPtr.Zero, _lastWriteTime) != 0)
             {
                 _subKey = null;
+                RegCloseKey(_hKey);
+                _hKey = UIntPtr.Zero;
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "Failed to querry info for the string: ");
             }
 

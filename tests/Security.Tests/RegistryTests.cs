@@ -36,6 +36,8 @@ namespace Security.Tests
             {
                 key.SetValue("Paths", new[] { "one", "two" }, RegistryValueKind.MultiString);
                 key.SetValue("Home", @"%HOME%\x", RegistryValueKind.ExpandString);
+                key.SetValue("All", -1, RegistryValueKind.DWord);
+                key.SetValue("None", new byte[0], RegistryValueKind.Binary);
             }
             Registry32.SetValue(Key, "Text", "a \"quoted\" \\ text", RegistryValueKind.String);
             Registry64.SetValue(Key, "Count", 7, RegistryValueKind.DWord);
@@ -50,6 +52,7 @@ namespace Security.Tests
             Assert.Contains("\"Text\"=\"a \\\"quoted\\\" \\\\ text\"", before);
             Assert.Contains("\"Count\"=dword:00000007", before);
             Assert.Contains("\"Bytes\"=hex:00,ff", before);
+            Assert.Equal("\"List\"=hex(0):", RegHelper.ValueToString("List", null, (RegistryValueKind)8));
             Dispose();
             Assert.Null(Registry32.OpenSubKey(Key));
 
@@ -61,6 +64,12 @@ namespace Security.Tests
                 Assert.Equal(new[] { "one", "two" }, key.GetValue("Paths"));
                 Assert.Equal(@"%HOME%\x", key.GetValue("Home", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
             }
+
+            var classes = "SecurityTests" + Guid.NewGuid().ToString("N");
+            RegHelper.ImportKey("[HKEY_CLASSES_ROOT\\" + classes + "]\n\"Open\"=\"x\"\n");
+            using (var key = Registry.ClassesRoot.OpenSubKey(classes))
+                Assert.Equal("x", key?.GetValue("Open"));
+            Registry.ClassesRoot.DeleteSubKeyTree(classes);
         }
 
         [Fact]
@@ -96,6 +105,8 @@ namespace Security.Tests
                 Assert.Equal("fallback", key.GetValue("Long", "fallback"));
                 Assert.Equal("fallback", key.GetValue("None", "fallback"));
                 Assert.Equal(2, Assert.Throws<Win32Exception>(() => key.DeleteValue("None")).NativeErrorCode);
+                using (var child = Registry32.OpenSubKey(Key + @"\Child"))
+                    Assert.Equal(Key + @"\Child", child?.Name);
                 Registry.CurrentUser.CreateSubKey(subKey + @"\Child\Grandchild").Close();
                 Assert.Throws<Win32Exception>(() => key.DeleteSubKey("Child"));
                 key.DeleteSubKeyTree("Child");

@@ -193,8 +193,8 @@ namespace Util.RegTools
 
         /// <summary>
         /// Splits at the first backslash, e.g. "HKEY_LOCAL_MACHINE\Software\X" becomes LocalMachine
-        /// and "Software\X". Only the HKLM and HKCU prefixes are recognised; any other prefix maps
-        /// to CurrentUser. A name without a backslash makes Substring throw
+        /// and "Software\X". The HKLM, HKCU, HKCR, HKU and HKCC prefixes are recognised; any other
+        /// prefix maps to CurrentUser. A name without a backslash makes Substring throw
         /// ArgumentOutOfRangeException.
         /// </summary>
         public static void SplitFullKeyName(string fullKeyName, out UIntPtr hHive, out string subKey)
@@ -209,6 +209,15 @@ namespace Util.RegTools
                     break;
                 case "HKEY_CURRENT_USER":
                     hHive = RegHive.CurrentUser;
+                    break;
+                case "HKEY_CLASSES_ROOT":
+                    hHive = RegHive.ClassesRoot;
+                    break;
+                case "HKEY_USERS":
+                    hHive = new UIntPtr((uint)RegHiveType.HKEY_USERS);
+                    break;
+                case "HKEY_CURRENT_CONFIG":
+                    hHive = new UIntPtr((uint)RegHiveType.HKEY_CURRENT_CONFIG);
                     break;
                 default:
                     hHive = RegHive.CurrentUser;
@@ -383,14 +392,15 @@ namespace Util.RegTools
                     sb.Append("hex(2):");
                     break;
 
-                // No type prefix is appended here, so the line reads name= followed directly by
-                // the bytes.
+                // Unknown, and any kind not listed above, is written as hex(0): with its bytes.
                 case RegistryValueKind.Unknown:
+                default:
                     if (val == null)
                     {
                         return sb.Append("hex(0):").ToString();
                     }
                     arr = (byte[])val;
+                    sb.Append("hex(0):");
                     break;
             }
             // write as byte array to text.
@@ -488,7 +498,7 @@ namespace Util.RegTools
                     {
                         if (reg != null && overwiteExisting)
                         {
-                            reg.DeleteSubKeyTree(subKey);
+                            Registry.LocalMachine.DeleteSubKeyTree(subKey);
                         }
                     }
 
@@ -498,7 +508,7 @@ namespace Util.RegTools
                     {
                         if (reg != null && overwiteExisting)
                         {
-                            reg.DeleteSubKeyTree(subKey);
+                            Registry.ClassesRoot.DeleteSubKeyTree(subKey);
                         }
                     }
                     return Registry.ClassesRoot.CreateSubKey(subKey);
@@ -507,7 +517,7 @@ namespace Util.RegTools
                     {
                         if (reg != null && overwiteExisting)
                         {
-                            reg.DeleteSubKeyTree(subKey);
+                            Registry.CurrentConfig.DeleteSubKeyTree(subKey);
                         }
                     }
                     return Registry.CurrentConfig.CreateSubKey(subKey);
@@ -516,7 +526,7 @@ namespace Util.RegTools
                     {
                         if (reg != null && overwiteExisting)
                         {
-                            reg.DeleteSubKeyTree(subKey);
+                            Registry.Users.DeleteSubKeyTree(subKey);
                         }
                     }
                     return Registry.Users.CreateSubKey(subKey);
@@ -525,7 +535,7 @@ namespace Util.RegTools
                     {
                         if (reg != null && overwiteExisting)
                         {
-                            reg.DeleteSubKeyTree(subKey);
+                            Registry.CurrentUser.DeleteSubKeyTree(subKey);
                         }
                     }
                     return Registry.CurrentUser.CreateSubKey(subKey);
@@ -587,8 +597,7 @@ namespace Util.RegTools
         /// <summary>
         /// Processes the section headed by line, then each following section until the input runs
         /// out. The header is taken as "[" + full key name + "]" with nothing after the bracket.
-        /// Key names go through SplitFullKeyName, so only the HKLM and HKCU prefixes are
-        /// recognised.
+        /// Key names go through SplitFullKeyName, which names the hive.
         /// </summary>
         static void ParseKey(string line, StringReader sr)
         {
@@ -648,9 +657,9 @@ namespace Util.RegTools
                             else
                             {
                                 // The name runs from after the opening quote to the last "= on the
-                                // line. Only doubled backslashes are unescaped.
+                                // line. Escaped quotes and doubled backslashes are unescaped.
                                 valName = line.Substring(1, line.LastIndexOf("\"=") - 1);
-                                valName = valName.Replace(@"\\", @"\");
+                                valName = valName.Replace("\\\"", "\"").Replace(@"\\", @"\");
                                 valStr = line.Substring(line.LastIndexOf("\"=") + 2);
                             }
 
@@ -726,26 +735,13 @@ namespace Util.RegTools
                     case "dword":
                         type = RegistryValueKind.DWord;
                         var dw = uint.Parse(valueStr, System.Globalization.NumberStyles.AllowHexSpecifier);
-                        if (dw >= 2147483647)
-                        {
-                            type = RegistryValueKind.QWord;
-                            value = Convert.ToInt64(dw);
-                            return;
-                        }
-                        value = dw;
+                        value = unchecked((int)dw);
                         return;
 
                     case "hex(b)":
                         type = RegistryValueKind.QWord;
                         var arr = ParseByteArray(valueStr);
-                        var num = BitConverter.ToUInt64(arr, 0);
-                        if (num >= 9223372036854775807)
-                        {
-                            type = RegistryValueKind.Binary;
-                            value = arr;
-                            return;
-                        }
-                        value = num;
+                        value = BitConverter.ToInt64(arr, 0);
                         return;
 
                     case "hex":
@@ -763,10 +759,11 @@ namespace Util.RegTools
                         value = ParseExpandString(valueStr);
                         break;
 
-                    // This is the form ValueToString writes for a null value; it keeps the empty
-                    // byte array with kind Unknown.
+                    // This is the form ValueToString writes for an Unknown value, with its bytes,
+                    // or with none for a null value.
                     case "hex(0)":
                         type = RegistryValueKind.Unknown;
+                        value = ParseByteArray(valueStr);
                         break;
 
                     default:
@@ -800,7 +797,7 @@ namespace Util.RegTools
         static byte[] ParseByteArray(string byteArrayString)
         {
             StringBuilder sb = new StringBuilder(2);
-            byte[] arr = new byte[(byteArrayString.CountCharacters(',') + 1)];
+            byte[] arr = new byte[byteArrayString.Length == 0 ? 0 : byteArrayString.CountCharacters(',') + 1];
             for (int iStr = 0, iArr = 0; iStr < byteArrayString.Length; iStr++)
             {
                 var c = byteArrayString[iStr];

@@ -45,7 +45,7 @@ namespace Util.RegTools
         {
 
             var samDesired = (int)RegSAM.QueryValue | (int)RegSAM.EnumerateSubKey | (int)RegSAM.Notify | (int)RegSAM.WOW64_32Key | (int)RegSAM.ReadControl;
-            if (writable) samDesired = (int)RegSAM.AllAccess;
+            if (writable) samDesired = (int)RegSAM.AllAccess | (int)RegSAM.WOW64_32Key;
             if (!string.IsNullOrWhiteSpace(_subKey))
             {
                 return OpenHive(_hive).OpenSubKey(_subKey + "\\" + keyName, writable);
@@ -76,6 +76,8 @@ namespace Util.RegTools
             if (res != 0)
             {
                 _subKey = null;
+                RegHelper.RegCloseKey(_hKey);
+                _hKey = UIntPtr.Zero;
                 throw new Win32Exception(res);
             }
             return this;
@@ -232,10 +234,10 @@ namespace Util.RegTools
             foreach (var subName in GetSubKeyNames())
             {
                 // On a non-root key, OpenSubKey opens a separate object, so disposing it leaves
-                // this key open.
+                // this key open. A subkey that cannot be opened is left out.
                 using (var reg = this.OpenSubKey(subName, false))
                 {
-                    reg.ExportKey(content);
+                    reg?.ExportKey(content);
                 }
             }
         }

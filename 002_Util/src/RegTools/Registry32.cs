@@ -6,7 +6,7 @@ namespace Util.RegTools
 {
     /// <summary>
     /// Entry points over the 32-bit view. The three root objects are shared by all callers, and
-    /// OpenSubKey on a root reuses that same object.
+    /// OpenSubKey on a root reuses that same object; OpenRegKey opens from a root of its own.
     /// </summary>
     public static class Registry32
     {
@@ -31,9 +31,9 @@ namespace Util.RegTools
             {
                 // Only the CurrentUser and LocalMachine hives are accepted here.
                 case RegHiveType.CurrentUser:
-                    return CurrentUser.OpenSubKey(key, writable);
+                    return RegKey32.OpenHive(RegHive.CurrentUser).OpenSubKey(key, writable);
                 case RegHiveType.LocalMachine:
-                    return LocalMachine.OpenSubKey(key, writable);
+                    return RegKey32.OpenHive(RegHive.LocalMachine).OpenSubKey(key, writable);
                 default:
                     throw new ArgumentException("Argument is out of range", "hive");
             }
