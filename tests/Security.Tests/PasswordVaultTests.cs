@@ -76,6 +76,7 @@ namespace Security.Tests
             vault.Close();
 
             Assert.False(vault.Open("wrong"));
+            Assert.False(vault.Open(""));
             Assert.True(DatabaseDriver.ReadRescueData(out _, out var email, out _, out _, false) > 0);
             Assert.Equal("me@example.com", email);
             vault.ChangePassword("new", "old");
@@ -107,6 +108,9 @@ namespace Security.Tests
             Assert.Equal(4, vault.GetCategoryCount(0));
             vault.UpdateCategory(mail, "Post", "letters", work);
             Assert.Equal("Post", vault.GetCategory(work).Children.Single().Name);
+            vault.UpdateCategory(mail, "Post", "letters", 0);
+            Assert.Equal(4, vault.GetCategoryCount(0));
+            vault.MoveCategory(mail, work);
             vault.UpdateRecord(vault.GetLastRecord().Id, "Title", "Portal");
             vault.MoveRecord(vault.GetLastRecord().Id, mail);
             Assert.Equal(2, vault.GetRecordCount(mail));

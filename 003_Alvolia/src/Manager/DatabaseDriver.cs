@@ -357,8 +357,8 @@ namespace Alvolia.Manager
         }
 
         /// <summary>
-        /// Unlike UpdateCategory(int, int), this overload writes parentId as given, so 0 is stored
-        /// as 0 rather than NULL. FillCategoryTree still treats that category as a root.
+        /// As in UpdateCategory(int, int), parentId 0 is stored as NULL, which makes the category a
+        /// root.
         /// </summary>
         public void UpdateCategory(int categoryId, string name, string tooltip, int parentId)
         {
@@ -367,9 +367,10 @@ namespace Alvolia.Manager
                 using (var cmd = _sqlCon.CreateCommand())
                 {
                     cmd.CommandText =
-                        $"UPDATE `Category` SET `Name` = @name, `Tooltip` = @tooltip, `ParentId` = {parentId} WHERE `Id` = {categoryId}";
+                        $"UPDATE `Category` SET `Name` = @name, `Tooltip` = @tooltip, `ParentId` = @parentId WHERE `Id` = {categoryId}";
                     cmd.Parameters.AddWithValue("@name", Text(name));
                     cmd.Parameters.AddWithValue("@tooltip", Text(tooltip));
+                    cmd.Parameters.AddWithValue("@parentId", parentId != 0 ? (object)parentId : DBNull.Value);
                     cmd.ExecuteNonQuery();
                 }
 
@@ -493,8 +494,8 @@ namespace Alvolia.Manager
         /// When the file is missing it first tries the backup, then creates a new database, and in
         /// both cases retries Open. With the file present it strips the rescue trailer (unless
         /// skipInfo), closes any earlier connection, and opens with foreign keys on. It then loads
-        /// the bin Id and builds the category tree. It returns false only when a missing file
-        /// cannot be recreated, or when _customAction is set and the file is absent.
+        /// the bin Id and builds the category tree. It returns false when a missing file cannot be
+        /// recreated, when _customAction is set and the file is absent, or when opening fails.
         /// </summary>
         public bool Open(string password, bool skipInfo = false)
         {
@@ -595,7 +596,7 @@ namespace Alvolia.Manager
                 Logger.Write("Open(): Exception "+ex.StackTrace);
                 var isGone = Close(skipInfo);
                 Logger.Write("Open(): Exception database closed?" + isGone);
-                return (password == string.Empty);
+                return false;
             }
             return true;
         }

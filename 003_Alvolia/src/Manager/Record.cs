@@ -130,7 +130,7 @@ namespace Alvolia.Manager
             sb.Append(_dateCreated.ToString() + ", ");
             sb.Append(_dateModified.ToString() + ", ");
             // A category id of 0 is treated as "no category".
-            sb.Append(CategoryId == 0 ? "<empty>" : CategoryId.ToString());
+            sb.Append(CategoryId == 0 ? "<empty>" : CategoryId + ", ");
             sb.Append(UserElement == string.Empty ? "<empty>" : UserElement + ", ");
             sb.Append(PassElement == string.Empty ? "<empty>" : PassElement + ", ");
             
