@@ -249,18 +249,26 @@ namespace Apc
                     }
                 });
            
-            if (t4==null || t4!=null && t4.Status == TaskStatus.RanToCompletion)
+            lock (_stackState)
             {
-                t4 = new Task(() =>
+                if (t4==null || t4!=null && t4.Status == TaskStatus.RanToCompletion)
                 {
-                    actionState(state, upToDate);
-                });
-                t4.Start();
+                    t4 = new Task(() =>
+                    {
+                        actionState(state, upToDate);
+                    });
+                    t4.Start();
 
+                }
+                else
+                {
+                    // The running task may have taken its state before this one was pushed, so this
+                    // state gets a task of its own once that one ends.
+                    t4 = t4.ContinueWith(task => actionState(state, upToDate));
+                }
+
+                return t4;
             }
-
-          
-            return t4;
         }
         public static bool UpdateProtectionSettings(WSC_SECURITY_PRODUCT_SUBSTATUS state)
         {
@@ -314,11 +322,11 @@ namespace Apc
             OpenLogger();
             LoggerApc.Write("WscNotifier InitializeElamPpl");
             Updater.UpdateResultNotifyServiceEvent += Updater_UpdateResultNotifyServiceEvent;
-            ProviderName = GetLastProviderNameIfExist();
             bool authenticated = false;
             bool registerd = false;
             try
             {
+                ProviderName = GetLastProviderNameIfExist();
                 if (!ServiceExists("AMSProtectedService"))
                 {
                     LoggerApc.Write("WscNotifier InitializeElamPpl: service does not exist");
@@ -395,6 +403,8 @@ namespace Apc
                     }
                 }
             }
+            collection.Dispose();
+            wmiSearch.Dispose();
 
             if (pv == string.Empty)
             {
@@ -474,9 +484,9 @@ namespace Apc
                 unloadedModule = NativeMethods.FreeLibrary(_moduleHandleElam);
                 
             }
-            catch (Exception)
+            catch (Exception exception)
             {
-
+                LoggerApc.Write("ELAM UninstallElam Exception " + exception.Message);
             }
             finally
             {
@@ -626,7 +636,7 @@ namespace Apc
                 try
                 {
                     service.Start();
-                    service.WaitForStatus(ServiceControllerStatus.Running);
+                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(9999));
                     Console.WriteLine("The {0} service status is now set to {1}.",
                                       serviceName,
                                       service.Status.ToString());

@@ -55,6 +55,8 @@ namespace Security.Tests
         [Fact]
         public void StepsBeforeAuthenticationFail()
         {
+            // Mono has no WMI: the provider name query fails and the set-up answers false
+            Assert.False(WscNotifier.InitializeElamPpl());
             Assert.False(WscNotifier.RegisterInWsc());
             Assert.False(WscNotifier.UpdateProtectionSettings(
                 WSC_SECURITY_PRODUCT_SUBSTATUS.WSC_SECURITY_PRODUCT_SUBSTATUS_ACTION_NEEDED));
