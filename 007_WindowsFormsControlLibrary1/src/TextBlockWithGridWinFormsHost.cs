@@ -291,11 +291,11 @@ namespace WindowsFormsControlLibrary1
         {
             FontFamily fontFam;
                 
-            // Bold is requested through a family name string, not FontWeight, so only the first
-            // run changes; it takes the control's font family otherwise.
+            // Bold sets the first run in Trebuchet MS with a bold weight; it takes the control's
+            // font family otherwise.
             if (this.AddBoldStyleToString1)
             {
-                fontFam = new FontFamily($"Trebuchet MS, style=Bold");
+                fontFam = new FontFamily("Trebuchet MS");
             }
             else
             {
@@ -310,6 +310,7 @@ namespace WindowsFormsControlLibrary1
             this.TextBlockWithGrid.textBlock.Inlines.Add(new Run(this.String1)
             {
                 FontFamily = fontFam,
+                FontWeight = this.AddBoldStyleToString1 ? FontWeights.Bold : this.TextBlockWithGrid.FontWeight,
                 Foreground = new SolidColorBrush(this.TextColorString1)
             });
 

@@ -73,12 +73,11 @@ namespace WindowsFormsControlLibrary1
                 return string.Empty;
             }
 
-            // The text is written only when it differs from the last value set here, which avoids
-            // a TextChanged event for the same value. Typed edits do not update _text, so setting
-            // the same value again after typing does not restore it.
+            // The text is written only when it differs from the box's text, which avoids a
+            // TextChanged event for the same value.
             set
             {
-                if (value != _text)
+                if (value != Text)
                 {
                     _text = value;
                     if (txtBox != null)
@@ -96,14 +95,13 @@ namespace WindowsFormsControlLibrary1
         }
         
         /// <summary>
-        /// The getter returns the last value set here, not the inner box's live selection, so user
-        /// clicks are not reflected.
+        /// The getter returns the inner box's live selection, so user clicks are reflected.
         /// </summary>
         public int SelectionStart
         {
             get
             {
-                return _txtBoxSelectionStart;
+                return txtBox != null ? txtBox.SelectionStart : _txtBoxSelectionStart;
             }
             set
             {
