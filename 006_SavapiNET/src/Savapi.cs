@@ -67,9 +67,10 @@ namespace SavapiNET
                 if (logLevel != value)
                 {
                     logLevel = value;
-                    // This throws if no logger handler was ever added. In that case logCallback is
-                    // still null and registration is still attempted.
-                    RegisterLoggerCallback();
+                    // Before the first logger handler is added there is no callback yet; the level
+                    // is passed in when that handler registers it.
+                    if (logCallback != null)
+                        RegisterLoggerCallback();
                 }
             }
         }
@@ -292,9 +293,10 @@ namespace SavapiNET
         {
 
             onAccessPtrScannersMutex.WaitOne();
-            // Find returns null for a handle that was never registered. The pair stays in the list
-            // after this, because nothing removes it.
+            // Find returns null for a handle that was never registered. The pair leaves the list
+            // here, so a handle the engine reuses finds its new scanner.
             OnAccessPtrScanners onAccessPtrScanner = onAccessPtrScanners.Find(val => val.savapi_fd == savapi_fd);
+            onAccessPtrScanners.Remove(onAccessPtrScanner);
             onAccessPtrScannersMutex.ReleaseMutex();
 
 
@@ -338,9 +340,10 @@ namespace SavapiNET
                 LoggingHelper.TraceMessage($"OnAccessStartScan IsOaAccessEnabled = {IsOaAccessEnabled}"
                     , "OnAccessStartScan", "D:\\B\\IT-V\\Activate Privacy\\Savapi\\Savapi.cs", 458);
                 result = NativeMethods.SAVAPI_OA_start_scan();
-                // The flag is set to true whatever the native call returns. A failure is only
-                // logged, so the value returned does not confirm that scanning started.
-                IsOaAccessEnabled = true;
+                // The flag is set to true only when the native call succeeds. A failure is
+                // logged, and the flag keeps its value.
+                if (result == Status.Success)
+                    IsOaAccessEnabled = true;
                 LoggingHelper.TraceMessage($"IsOaAccessEnabled? {IsOaAccessEnabled}"
                     , "OnAccessStartScan", "D:\\B\\IT-V\\Activate Privacy\\Savapi\\Savapi.cs", 462);
                 try
@@ -425,8 +428,11 @@ namespace SavapiNET
             {
                 if (status != Status.Success)
                 {
-                    // When the reload fails, scanners are told to release, and SignalReloadDone is
-                    // never raised. Listeners may be left waiting after ReloadStarted.
+                    // When the reload fails, scanners are told to release, and the barrier they
+                    // meet at reloads the engine and raises SignalReloadDone. With no scanner to
+                    // tell, SignalReloadDone is raised here.
+                    if (Scanner.EngineReload == null)
+                        EngineReloaded.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.SignalReloadDone));
                     Scanner.EngineReload.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.ReleaseScannerForEngineReload));
                     return;
                 }
@@ -477,6 +483,7 @@ namespace SavapiNET
                 if (oaInitialized)
                 {
 
+                    oaInitialized = false;
                     CheckResult(NativeMethods.SAVAPI_OA_uninitialize());
                     // The mutex exists only if OnAccessCreateScanners was called. If it was not,
                     // this throws, and the exception is logged and ignored.
@@ -493,10 +500,11 @@ namespace SavapiNET
             
             try
             {
-                // The initialised flags are never cleared, so a second Uninitialize tries these
-                // teardown calls again.
+                // Each initialised flag is cleared as its teardown starts, so a second Uninitialize
+                // does not try it again.
                 if (apcInitialized)
                 {
+                    apcInitialized = false;
                     CheckResult(NativeMethods.SAVAPI_APC_uninitialize());
                 }
             }
@@ -519,6 +527,7 @@ namespace SavapiNET
             if (savapiModuleHandle!= IntPtr.Zero)
             {
                 NativeMethods.FreeLibrary(savapiModuleHandle);
+                savapiModuleHandle = IntPtr.Zero;
             }
 
             // free memory that is used by syn obejcts

@@ -399,15 +399,15 @@ namespace SavapiNET
             {
                 scanner.Lock();
                 res = NativeMethods.SAVAPI_set(scanner.GetSavapiInstance(), option, value);                
+                Savapi.CheckResult(res);
+                // Recorded after the result check, so a check that throws leaves nothing to replay
+                // on Reload, and under the lock, so a reload replays a whole list.
+                SaveAsModifiedOption(option, value);
             }
             finally
             {
                 scanner.Release();
             }
-            Savapi.CheckResult(res);
-            // Recorded after the result check, so a check that throws leaves nothing to replay on
-            // Reload.
-            SaveAsModifiedOption(option, value);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace SavapiNET
             // scanners never join it.
             if (!isOnAccessScanner && Savapi.EngineReloadHandling == EngineReloadHandling.NoRewiringOnReload)
             {
-                EngineReload += (sender, args) =>
+                EngineReload += engineReloadHandler = (sender, args) =>
                 {
                     if (args.ReloadEvent == ReloadEvent.ReinitializeScanner)
                     {
@@ -106,6 +106,10 @@ namespace SavapiNET
             {
                 TriggerReportError(ex);
             } 
+            finally
+            {
+                Util.Wow64Interop.Wow64RevertWow64FsRedirection(Util.Wow64Interop.Wow64Value);
+            }
         }        
 
         /// <summary>
@@ -127,13 +131,17 @@ namespace SavapiNET
         public static void CreateSyncStrctures()
         {
             // The post-phase action runs once per phase, after every scanner has signalled, so the
-            // engine reloads only when no instance is alive. An exception thrown in it reaches
-            // every SignalAndWait caller as a BarrierPostPhaseException.
+            // engine reloads only when no instance is alive. A failed reload still signals its end
+            // before it throws, and the exception reaches every SignalAndWait caller as a
+            // BarrierPostPhaseException.
             scannersBarrier = new Barrier(0, b =>
             {
                 var res = NativeMethods.SAVAPI_reload_engine();
                 if (res != Status.Success)
+                {
+                    Savapi.EngineReloaded.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.SignalReloadDone));
                     throw new SavapiException(res);
+                }
                 Savapi.EngineReloaded.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.SignalReloadDone));
             });
             globalMutex = new Mutex();
@@ -166,8 +174,16 @@ namespace SavapiNET
                     UnregisterCallbacks();
                     ReleaseSavapiInstance();
                     // Returns only after every participant has released its instance and the
-                    // barrier's post-phase action has reloaded the engine.
-                    scannersBarrier.SignalAndWait();
+                    // barrier's post-phase action has reloaded the engine. A failed reload is
+                    // reported, and the scanner still gets its instance back.
+                    try
+                    {
+                        scannersBarrier.SignalAndWait();
+                    }
+                    catch (BarrierPostPhaseException ex)
+                    {
+                        TriggerReportError(ex);
+                    }
                     CreateSavapiInstance();  
                     Options.Reload();
                     RegisterCallbacks();
@@ -427,8 +443,8 @@ namespace SavapiNET
                 {
                     // ignore exceptions thrown by barrier synchronization
                 }
-                // EngineReload is static, so this clears the handlers of every scanner.
-                EngineReload = null;
+                // EngineReload is static, so only this scanner's handler is taken off it.
+                EngineReload -= engineReloadHandler;
                 if (instanceMutex != null && !instanceMutex.SafeWaitHandle.IsClosed)
                     instanceMutex.Dispose();
             }
@@ -445,6 +461,7 @@ namespace SavapiNET
         }
 
         private IntPtr savapiInstance;   
+        private EventHandler<ReloadEngineEventArgs> engineReloadHandler;
 
         // file system
         private readonly FileSystemEnumerator fileSystemEnumerator;

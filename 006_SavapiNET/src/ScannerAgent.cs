@@ -41,8 +41,8 @@ namespace SavapiNET
 
         public void Dispose()
         {
-            // Blocks until this agent's thread has taken a StopTag.
-            thread.Join();
+            // Blocks until this agent's thread has taken a StopTag; an agent never started has none.
+            thread?.Join();
             var scannerToDispose = scanner as Scanner;
             if (scannerToDispose != null)
                 scannerToDispose.Dispose();

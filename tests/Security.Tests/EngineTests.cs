@@ -199,6 +199,7 @@ namespace Security.Tests
             {
                 scanner.Options.ArchiveMaxSize = 9;
                 var before = scanner.GetSavapiInstance();
+                Savapi.CreateScanner().Dispose();
                 Savapi.ReloadEngine();
                 Assert.True(SpinWait.SpinUntil(() => { lock (events) return events.Count == 2; }, 5000));
                 Assert.Equal(9u, scanner.Options.ArchiveMaxSize);
@@ -228,6 +229,37 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void FailedReloadsSignalTheirEndAndKeepTheScanner()
+        {
+            var events = new List<ReloadEvent>();
+            Savapi.EngineReloaded = (sender, e) => { lock (events) events.Add(e.ReloadEvent); };
+            // the engine folder holds no signatures, so the reload from its copy fails
+            Savapi.Initialize(new SavapiGlobalInitProperties { ProductId = 1, EngineDirectoryPath = folder }, ProtectionCloud.Disabled, OnAccessScan.Disabled, EngineReloadHandling.Automatic);
+            Savapi.ReloadEngine();
+            Assert.Equal(new[] { ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone }, events.ToArray());
+            Savapi.Uninitialize();
+
+            // and the signature folder has lost its file by the time the scanners meet to reload
+            var vdf = NewFile(Path.Combine("vdf", "vdf.txt"), File.ReadAllText(Path.Combine(MotifLib, "vdf.txt")));
+            events.Clear();
+            Savapi.Initialize(new SavapiGlobalInitProperties { ProductId = 1, EngineDirectoryPath = folder, VdfsDirectoryPath = Path.GetDirectoryName(vdf) }, ProtectionCloud.Disabled, OnAccessScan.Disabled, EngineReloadHandling.NoRewiringOnReload);
+            using (var scanner = Savapi.CreateScanner())
+            {
+                var errors = new List<Exception>();
+                scanner.OnReportError += (sender, e) => errors.Add(e.Exception);
+                scanner.Options.ArchiveMaxSize = 9;
+                var before = scanner.GetSavapiInstance();
+                File.Delete(vdf);
+                Savapi.ReloadEngine();
+                Assert.True(SpinWait.SpinUntil(() => { lock (events) return events.Count == 2; }, 5000));
+                Assert.Equal(9u, scanner.Options.ArchiveMaxSize);
+                Assert.NotEqual(before, scanner.GetSavapiInstance());
+                Assert.IsType<BarrierPostPhaseException>(Assert.Single(errors));
+            }
+            Savapi.EngineReloaded = null;
+        }
+
+        [Fact]
         public void OnAccessDeniesAChangedInfectedFile()
         {
             Environment.SetEnvironmentVariable("SAVAPI_STUB_ONACCESS_DIR", folder);
@@ -250,6 +282,7 @@ namespace Security.Tests
             };
             Savapi.OnAccessScannerUninitCallback += (sender, args) => released++;
             Savapi.Initialize(1, ProtectionCloud.Disabled, OnAccessScan.Enabled);
+            Assert.False(Savapi.OnAccessStartScan());
             Assert.True(Savapi.OnAccessCreateScanners());
             Savapi.onAccess.ExtensionsList = "txt";
             Savapi.onAccess.ExceptedFiles = Path.Combine(folder, "skip") + "*.*;";
