@@ -38,9 +38,8 @@ namespace CustomAction
             switch (CustomActions.InputArguments)
             {
                 case "FilesManager":
-                    // Cultures are matched as exact strings, so "se-FI" matches only that value.
-                    // Any other culture, including regional forms of the listed languages, gets
-                    // English.
+                    // Cultures are matched as exact two-letter language names. Any other
+                    // culture gets English.
                     switch (culture)
                     {
                         case "fr":
@@ -79,7 +78,7 @@ namespace CustomAction
                             lbPleaseGo.Text = "Ga naar de kluis om uw beveiligde bestanden te decoderen. Daarna kunt u het verwijderingsproces starten.";
                             btnViewVault.Text = "Bekijk Kluis";
                             break;
-                        case "se-FI":
+                        case "fi":
                             lbWeWere.Text = "Emme pystyneet aloittamaan asennuksen poistoa.";
                             lbYouStill.Text = "(Sinulla on edelleen suojattuja asiakirjoja Holvissa)";
                             lbPleaseGo.Text = "Mene Holviin purkamaan suojatut tiedostosi, minkä jälkeen voit aloittaa asennuksen poistamisen.";
@@ -156,7 +155,7 @@ namespace CustomAction
                             lbPleaseGo.Text = "Ga naar de kluis om uw inloggegevens te exporteren. Daarna kunt u doorgaan met het verwijderingsproces.";
                             btnViewVault.Text = "Bekijk Kluis";
                             break;
-                        case "se-FI":
+                        case "fi":
                             lbWeWere.Text = "Emme pystyneet aloittamaan asennuksen poistoa.";
                             lbYouStill.Text = "(Sinulla on edelleen suojattuja salasanoja Holvissa)";
                             lbPleaseGo.Text = "Mene Holviin viedäksesi kirjautumistunnuksesi, minkä jälkeen voit jatkaa asennuksen poistamista.";

@@ -38,7 +38,9 @@ namespace IDTP.UI
         if( containerWidth > Convert.ToInt32( adjustedSizeNew.Width ) )
           return testFont;
       }
-      if( smallestOnFail )
+      // With the original size already below minFontSize no size was tried, so the original
+      // font is kept.
+      if( smallestOnFail && testFont != null )
       {
         return testFont;
       }

@@ -351,7 +351,7 @@ namespace IDTP.UI
             _smakH = HeaderButton == true ? 0 : _smakH;
             // With all margins 3 and an offset of 16 on a 115 by 30 button, the rectangle is x
             // -13, y 3, width 109, height 24, so centred text sits 16 pixels left of the middle.
-            var rect = new Rectangle(Margin.Left - _smakH, Margin.Top - _pomak, ClientRectangle.Width - Margin.Right - Margin.Right, ClientRectangle.Height - Margin.Top - Margin.Bottom);
+            var rect = new Rectangle(Margin.Left - _smakH, Margin.Top - _pomak, ClientRectangle.Width - Margin.Left - Margin.Right, ClientRectangle.Height - Margin.Top - Margin.Bottom);
 
             if (HeaderButton == false)
             {
