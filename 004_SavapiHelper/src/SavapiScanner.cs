@@ -423,12 +423,14 @@ namespace SavapiHelper
         {
             ScanAbortRequestReceived = true;
 
-            if (scanner == null)
+            // The scan thread may drop the scanner meanwhile, so it is read once.
+            var currentScanner = scanner;
+            if (currentScanner == null)
                 return;
 
             ScannerToken?.Cancel();
 
-            scanner.AbortScan();
+            currentScanner.AbortScan();
             WasScanAborted = true;
         }
 
@@ -666,8 +668,9 @@ namespace SavapiHelper
                 {
                     Quarantine?.Add(issueData);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    LoggerSavapi.Write($"File \"{file}\" could not be quarantined: {ex.Message}");
                 }
 
                 ApThreatFound?.Invoke(issueData);
@@ -843,15 +846,17 @@ namespace SavapiHelper
             }
 
             var path = data.FileDetails.Name;
+            Wow64Interop.DisableWow64FSRedirection(ref Wow64Value);
             var attempts = 20;
             while (!FileOperation.SilentDelete(path) && (--attempts > 0))
             {
                 Thread.Sleep(100);
             }
 
-            Wow64Interop.DisableWow64FSRedirection(ref Wow64Value);
+            var exists = File.Exists(path);
+            Wow64Interop.Wow64RevertWow64FsRedirection(Wow64Value);
 
-            if (File.Exists(path))
+            if (exists)
             {
                 #region DeleteOnReboot
                 LoggerSavapi.Write($"File \"{path}\" is locked and cannot be deleted. Removal scheduled on next system reboot.");
