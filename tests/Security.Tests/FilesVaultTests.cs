@@ -93,6 +93,7 @@ namespace Security.Tests
 
             Assert.Equal(locked, skipped.Single());
             Assert.Equal(2, vault.Items.Count(item => item.Option == ItemType.File));
+            Assert.Equal(new[] { locked }, Directory.GetFiles(source));
         }
 
         [Fact]

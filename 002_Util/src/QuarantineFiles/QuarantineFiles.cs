@@ -375,7 +375,9 @@ namespace Util.QuarantineFiles
                     skipped.AddRange(skippedSubFiles);
                 }
 
-                Directory.Delete(originalFolder, true);
+                // A folder that still holds a skipped file stays, with that file.
+                if (skipped.Count == 0)
+                    Directory.Delete(originalFolder, true);
             }
             catch (Exception exc)
             {
