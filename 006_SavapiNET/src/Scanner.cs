@@ -137,12 +137,9 @@ namespace SavapiNET
             scannersBarrier = new Barrier(0, b =>
             {
                 var res = NativeMethods.SAVAPI_reload_engine();
-                if (res != Status.Success)
-                {
-                    Savapi.EngineReloaded.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.SignalReloadDone));
-                    throw new SavapiException(res);
-                }
                 Savapi.EngineReloaded.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.SignalReloadDone));
+                if (res != Status.Success)
+                    throw new SavapiException(res);
             });
             globalMutex = new Mutex();
         }
