@@ -287,11 +287,11 @@ namespace CustomAction
                         break;
                     case "PasswordManager":
                         isPasswManagerArgs = true;
-                        _passwordSession = new DatabaseDriver(new string[1] { "All" }, string.Empty, string.Empty, true);
-                        var userL = new WindowsLogonUser();
+                        _passwordSession = new DatabaseDriver(new[] { "All" }, string.Empty, string.Empty, true);
+                        var user = new WindowsLogonUser();
                         // If the database cannot be opened, passCount stays 0 and the uninstall
                         // goes ahead as if no passwords were stored.
-                        var openPass = _passwordSession.Open(userL.SharedSecret, false);
+                        var openPass = _passwordSession.Open(user.SharedSecret, false);
                         session.Log("CUSTOMACTIONBYP --- Custom Action PasswordManager open?: " + openPass);
                         var passCount = 0;
                         if (openPass)
@@ -400,9 +400,9 @@ namespace CustomAction
                 var process = Process.GetCurrentProcess();
                 return process.Id;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Logger.Write(string.Format("ProcessId: {0}", ex2.Message), false);
+                Logger.Write(string.Format("ProcessId: {0}", ex.Message), false);
             }
             return 0;
         }
@@ -415,7 +415,7 @@ namespace CustomAction
         {
             try
             {
-                var process = Process.GetProcessesByName(string.Format("{0}", LabelSetup.LabelNameNoSpace));
+                var process = Process.GetProcessesByName(LabelSetup.LabelNameNoSpace);
                 if (process.Length != 0)
                 {
                     process[0].Kill();
