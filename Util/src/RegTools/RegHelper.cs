@@ -439,7 +439,7 @@ namespace Util.RegTools
                 {
                     case RegistryValueKind.String:
                         var s = (string)value;
-                        ptrBuf = Marshal.StringToHGlobalUni((string)value);
+                        ptrBuf = Marshal.StringToHGlobalUni(s);
                         // Size is UTF-16 bytes plus the 2-byte terminator, so "abc" gives 3 * 2 +
                         // 2 = 8.
                         bufSize = s.Length * 2 + 2;
@@ -488,7 +488,7 @@ namespace Util.RegTools
         /// forced 32-bit view. The default branch covers HKEY_CURRENT_USER and every unlisted hive.
         /// The returned key is writable and belongs to the caller.
         /// </summary>
-        static RegistryKey CreateSubKey(RegHiveType hive, string subKey, bool overwiteExisting = false)
+        static RegistryKey CreateSubKey(RegHiveType hive, string subKey, bool overwriteExisting = false)
         {
             switch (hive)
             {
@@ -496,7 +496,7 @@ namespace Util.RegTools
 
                     using (var reg = Registry.LocalMachine.OpenSubKey(subKey))
                     {
-                        if (reg != null && overwiteExisting)
+                        if (reg != null && overwriteExisting)
                         {
                             Registry.LocalMachine.DeleteSubKeyTree(subKey);
                         }
@@ -506,7 +506,7 @@ namespace Util.RegTools
                 case RegHiveType.HKEY_CLASSES_ROOT:
                     using (var reg = Registry.ClassesRoot.OpenSubKey(subKey))
                     {
-                        if (reg != null && overwiteExisting)
+                        if (reg != null && overwriteExisting)
                         {
                             Registry.ClassesRoot.DeleteSubKeyTree(subKey);
                         }
@@ -515,7 +515,7 @@ namespace Util.RegTools
                 case RegHiveType.HKEY_CURRENT_CONFIG:
                     using (var reg = Registry.CurrentConfig.OpenSubKey(subKey))
                     {
-                        if (reg != null && overwiteExisting)
+                        if (reg != null && overwriteExisting)
                         {
                             Registry.CurrentConfig.DeleteSubKeyTree(subKey);
                         }
@@ -524,7 +524,7 @@ namespace Util.RegTools
                 case RegHiveType.HKEY_USERS:
                     using (var reg = Registry.Users.OpenSubKey(subKey))
                     {
-                        if (reg != null && overwiteExisting)
+                        if (reg != null && overwriteExisting)
                         {
                             Registry.Users.DeleteSubKeyTree(subKey);
                         }
@@ -533,7 +533,7 @@ namespace Util.RegTools
                 default:
                     using (var reg = Registry.CurrentUser.OpenSubKey(subKey))
                     {
-                        if (reg != null && overwiteExisting)
+                        if (reg != null && overwriteExisting)
                         {
                             Registry.CurrentUser.DeleteSubKeyTree(subKey);
                         }
@@ -563,11 +563,11 @@ namespace Util.RegTools
                     return Registry.CurrentUser.OpenSubKey(k, forEditing);
             }
         }
-        static RegistryKey CreateSubKey(string fullKeyName, bool overwiteExisting = false)
+        static RegistryKey CreateSubKey(string fullKeyName, bool overwriteExisting = false)
         {
             SplitFullKeyName(fullKeyName, out var hHive, out var k);
             var hiveType = (RegHiveType)hHive.ToUInt32();
-            return CreateSubKey(hiveType, k, overwiteExisting);
+            return CreateSubKey(hiveType, k, overwriteExisting);
         }
         /// <summary>
         /// Reads .reg text line by line. The version header and anything before the first "[" line

@@ -485,9 +485,9 @@ namespace Util.Browser
                                                 Api.JetDelete(session, table);
                                                 break;
                                             }
-                                            var foundUrl1 = StringExtensions.TrimUrl(url);
-                                            var foundUrl2 = StringExtensions.TrimUrl(item.Url);
-                                            if (item.Checked && string.Equals(foundUrl1, foundUrl2, StringComparison.InvariantCultureIgnoreCase))
+                                            var trimmedUrl = StringExtensions.TrimUrl(url);
+                                            var trimmedItemUrl = StringExtensions.TrimUrl(item.Url);
+                                            if (item.Checked && string.Equals(trimmedUrl, trimmedItemUrl, StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 Api.JetDelete(session, table);
                                                 break;
@@ -631,8 +631,8 @@ namespace Util.Browser
                     // name from file name ex: example[1].cookie
                     foreach (XElement xmlElement1 in _xmlFile.Root.Elements()) {
                         IEnumerable<XAttribute> xAttributes = xmlElement1.Attributes();
-                        var isNullOrEmpty = new List<bool>();
-                        isNullOrEmpty.Clear();
+                        var filled = new List<bool>();
+                        filled.Clear();
                         foreach (XAttribute xmlAttribute in xAttributes) {
                             var attributeName = xmlAttribute.Name.LocalName;
                             var attributeValue = xmlAttribute.Value;
@@ -647,27 +647,25 @@ namespace Util.Browser
                             // name and data carry over between attributes and elements. They are
                             // reset only after a row is added, and a row is added once at least
                             // one of them is non-blank.
-                            bool isNullOrEmpty1 = !string.IsNullOrWhiteSpace(name);
-                            isNullOrEmpty.Add(isNullOrEmpty1);
-                            bool isNullOrEmpty2 = !string.IsNullOrWhiteSpace(data);
-                            isNullOrEmpty.Add(isNullOrEmpty2);
-                            if (isNullOrEmpty.Count(v => v) != 0) {
-                                var fileName1 = Path.GetFileName(fileName);
-                                if (!string.IsNullOrWhiteSpace(fileName1)) {
-                                    var tempFileName2 = Path.GetFileNameWithoutExtension(fileName1);
-                                    if (!string.IsNullOrWhiteSpace(tempFileName2) && tempFileName2.Length > 3) {
+                            filled.Add(!string.IsNullOrWhiteSpace(name));
+                            filled.Add(!string.IsNullOrWhiteSpace(data));
+                            if (filled.Count(v => v) != 0) {
+                                var shortName = Path.GetFileName(fileName);
+                                if (!string.IsNullOrWhiteSpace(shortName)) {
+                                    var baseName = Path.GetFileNameWithoutExtension(shortName);
+                                    if (!string.IsNullOrWhiteSpace(baseName) && baseName.Length > 3) {
                                         // The host is the file name without its extension and its
                                         // last three characters, for example "example[1]" becomes
                                         // "example". Names of three characters or fewer are
                                         // skipped.
-                                        var fileName2 = tempFileName2.Substring(0, tempFileName2.Length - 3);
-                                        if (!string.IsNullOrWhiteSpace(fileName2)) {
+                                        var host = baseName.Substring(0, baseName.Length - 3);
+                                        if (!string.IsNullOrWhiteSpace(host)) {
                                             if (cookies.All(ite => ite.DatabasePath != fileName)) {
-                                                var cookieRow = new CookieInfo(fileName, fileName2, name, data,
+                                                var cookieRow = new CookieInfo(fileName, host, name, data,
                                                     Browsers.Edge, fileName);
                                                 cookies.Add(cookieRow);
                                         
-                                                isNullOrEmpty.Clear();
+                                                filled.Clear();
                                                 name = string.Empty;
                                                 data = string.Empty;
                                             }
@@ -696,26 +694,26 @@ namespace Util.Browser
         /// </summary>
         private static bool AddCookieAsFile(string fileName, List<CookieInfo> cookies, string name, string value) {
             try {
-                var tempName = Path.GetFileName(fileName);
-                if (string.IsNullOrWhiteSpace(tempName)) {
+                var shortName = Path.GetFileName(fileName);
+                if (string.IsNullOrWhiteSpace(shortName)) {
                     return true;
                 }
-                var tempName2 = Path.GetFileNameWithoutExtension(tempName);
-                if (string.IsNullOrWhiteSpace(tempName2)) {
+                var baseName = Path.GetFileNameWithoutExtension(shortName);
+                if (string.IsNullOrWhiteSpace(baseName)) {
                     return true;
                 }
-                if (tempName2.Length <= 3) {
+                if (baseName.Length <= 3) {
                     return true;
                 }
-                var fileName2 = tempName2.Substring(0, tempName2.Length - 3);
-                if (string.IsNullOrWhiteSpace(fileName2)) {
+                var host = baseName.Substring(0, baseName.Length - 3);
+                if (string.IsNullOrWhiteSpace(host)) {
                     return true;
                 }
                 if (!cookies.All(ite => ite.DatabasePath != fileName)) {
                     return true;
                 }
             
-                var cookieRow = new CookieInfo(fileName, fileName2, name, value,
+                var cookieRow = new CookieInfo(fileName, host, name, value,
                     Browsers.Edge, fileName);
                 cookies.Add(cookieRow);
             } catch (Exception) {

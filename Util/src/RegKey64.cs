@@ -171,7 +171,7 @@ namespace Util
                 {
                     case RegistryValueKind.String:
                         var v = (string)value;
-                        lpData = Marshal.StringToHGlobalUni((string)value);
+                        lpData = Marshal.StringToHGlobalUni(v);
                         // The byte count includes the UTF-16 terminator, so "abc" is 3 * 2 + 2 = 8
                         // bytes.
                         length = v.Length * 2 + 2;

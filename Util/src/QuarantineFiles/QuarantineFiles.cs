@@ -433,7 +433,7 @@ namespace Util.QuarantineFiles
                     var fileInfo = new FileInfo(file);
 
                     string guidedName = Guid.NewGuid().ToString();
-                    string destiantion = Path.Combine(rootDir, guidedName);
+                    string destination = Path.Combine(rootDir, guidedName);
                     string fPath = Path.Combine(_destinationFolder, guidedName);
 
                     QuarantineItem item = new QuarantineItem()
@@ -441,7 +441,7 @@ namespace Util.QuarantineFiles
                         OriginalName = fileInfo.Name,
                         OriginalPath = fileInfo.FullName,
                         OriginalSize = fileInfo.Length,
-                        QuarantinePath = destiantion,
+                        QuarantinePath = destination,
                         RealFilePath = fPath,
                         Type = FolderContent,
                         DateAdded = DateTime.Now.ToBinary(),
@@ -547,7 +547,7 @@ namespace Util.QuarantineFiles
         {
             if (DirectoryLevel > 0)
             {
-                QuarantineItem item2 = null;
+                QuarantineItem folderItem = null;
 
                 while (DirectoryLevel != 0)
                 {
@@ -559,14 +559,14 @@ namespace Util.QuarantineFiles
                         var data = _items.FindAll((p) => p.QuarantinePath == WorkingDirectory);
                         if (data.Count > 0)
                         {
-                            item2 = data[0];
+                            folderItem = data[0];
                         }
                     }
                 }
 
-                if (item2 != null)
+                if (folderItem != null)
                 {
-                    ChangeCategory(item2, changeTo);
+                    ChangeCategory(folderItem, changeTo);
                     return;
                 }
             }
@@ -775,15 +775,15 @@ namespace Util.QuarantineFiles
                 item.total = 0;
             }
 
-            foreach (QuarantineCategory item1 in _categories.List)
+            foreach (QuarantineCategory category in _categories.List)
             {
-                foreach (QuarantineItem item2 in _items)
+                foreach (QuarantineItem item in _items)
                 {
-                    if (item2 != null)
+                    if (item != null)
                     {
-                        if (item2.Category == item1.Id && item2.Option == ItemType.File)
+                        if (item.Category == category.Id && item.Option == ItemType.File)
                         {
-                            item1.total++;
+                            category.total++;
                         }
                     }
                 }
@@ -817,11 +817,11 @@ namespace Util.QuarantineFiles
 
         public bool ExportFilesVaultToFolder(string filesVaultExportDir, ProgressDelegate callback)
         {
-            bool exhanging_directory = false;
+            bool exchangingDirectory = false;
 
             if (!string.IsNullOrWhiteSpace(filesVaultExportDir))
             {
-                exhanging_directory = true;
+                exchangingDirectory = true;
                 if (!Directory.Exists(filesVaultExportDir))
                 {
                     Directory.CreateDirectory(filesVaultExportDir);
@@ -842,7 +842,7 @@ namespace Util.QuarantineFiles
                 {
                     if (item.Option == ItemType.File)
                     {
-                        if (exhanging_directory)
+                        if (exchangingDirectory)
                         {
                             var old_directory = Path.GetDirectoryName(item.OriginalPath);
                             if (old_directory != null)
@@ -858,7 +858,7 @@ namespace Util.QuarantineFiles
                     }
                     else if (item.Option == ItemType.Folder)
                     {
-                        if (exhanging_directory)
+                        if (exchangingDirectory)
                         {
                             RestoreFolder(item, filesVaultExportDir, callback);
                         }
@@ -996,12 +996,12 @@ namespace Util.QuarantineFiles
 
             try
             {
-                using (var coff = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(File.OpenRead(filePath)))
+                using (var zipStream = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(File.OpenRead(filePath)))
                 {
-                    coff.Password = Salt;
+                    zipStream.Password = Salt;
 
                     ICSharpCode.SharpZipLib.Zip.ZipEntry theEntry;
-                    while ((theEntry = coff.GetNextEntry()) != null)
+                    while ((theEntry = zipStream.GetNextEntry()) != null)
                     {
                         int size = BUFFER_SIZE;
 
@@ -1011,7 +1011,7 @@ namespace Util.QuarantineFiles
                             using (FileStream streamWriter = File.Create(destination, size))
                             {
                                 byte[] data = new byte[size];
-                                while ((size = coff.Read(data, 0, data.Length)) > 0)
+                                while ((size = zipStream.Read(data, 0, data.Length)) > 0)
                                 {
                                     streamWriter.Write(data, 0, size);
                                 }
@@ -1069,12 +1069,12 @@ namespace Util.QuarantineFiles
                     }
                 }
 
-                using (var coff = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(File.OpenRead(filePath)))
+                using (var zipStream = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(File.OpenRead(filePath)))
                 {
-                    coff.Password = Salt;
+                    zipStream.Password = Salt;
 
                     ICSharpCode.SharpZipLib.Zip.ZipEntry theEntry;
-                    while ((theEntry = coff.GetNextEntry()) != null)
+                    while ((theEntry = zipStream.GetNextEntry()) != null)
                     {
                         int size = BUFFER_SIZE;
 
@@ -1085,7 +1085,7 @@ namespace Util.QuarantineFiles
                             using (FileStream streamWriter = File.Create(destination, size))
                             {
                                 byte[] data = new byte[size];
-                                while ((size = coff.Read(data, 0, data.Length)) > 0)
+                                while ((size = zipStream.Read(data, 0, data.Length)) > 0)
                                 {
                                     streamWriter.Write(data, 0, size);
                                 }
@@ -1173,13 +1173,13 @@ namespace Util.QuarantineFiles
                     }
                 }
 
-                using (var coff = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(File.OpenRead(filePath)))
+                using (var zipStream = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(File.OpenRead(filePath)))
                 {
-                    coff.Password = Salt;
+                    zipStream.Password = Salt;
 
                     ICSharpCode.SharpZipLib.Zip.ZipEntry theEntry;
 
-                    while ((theEntry = coff.GetNextEntry()) != null)
+                    while ((theEntry = zipStream.GetNextEntry()) != null)
                     {
                         int size = BUFFER_SIZE;
                         if (theEntry.Name != MetadataFileName && theEntry.Name != "categories.bin" && !overwrite.Contains(theEntry.Name))
@@ -1204,7 +1204,7 @@ namespace Util.QuarantineFiles
                                 using (FileStream streamWriter = File.Create(destinationFile, size))
                                 {
                                     byte[] data = new byte[size];
-                                    while ((size = coff.Read(data, 0, data.Length)) > 0)
+                                    while ((size = zipStream.Read(data, 0, data.Length)) > 0)
                                     {
                                         streamWriter.Write(data, 0, size);
                                     }
