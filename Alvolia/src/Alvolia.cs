@@ -414,18 +414,18 @@ namespace Alvolia
                                 // body_xml is selected but never read; each Chat is stored with a
                                 // placeholder body.
                                 cmd.CommandText = "select author, from_dispname, body_xml, dialog_partner, datetime(timestamp,'unixepoch') as time, chatmsg_status from messages;";
-                                using (var mp = cmd.ExecuteReader())
-                                    while (mp.Read())
+                                using (var reader = cmd.ExecuteReader())
+                                    while (reader.Read())
                                     {
-                                        var status = Util.TypeConversion.IntOrNull(mp["chatmsg_status"]);
+                                        var status = Util.TypeConversion.IntOrNull(reader["chatmsg_status"]);
                                         if (status == null || status.Value == 1) // "added-to-chat"
                                             continue;
-                                        var sender = (string) mp["from_dispname"];
-                                        var partner = mp["dialog_partner"] is DBNull ? string.Empty : (string) mp["dialog_partner"];
+                                        var sender = (string) reader["from_dispname"];
+                                        var partner = reader["dialog_partner"] is DBNull ? string.Empty : (string) reader["dialog_partner"];
                                         // SQLite's datetime with 'unixepoch' turns epoch seconds
                                         // into text that Convert.ToDateTime parses; for example, 0
                                         // becomes "1970-01-01 00:00:00", which is UTC.
-                                        var time = Convert.ToDateTime(mp["time"]);
+                                        var time = Convert.ToDateTime(reader["time"]);
                                         Chats.Add(new Chat(sender, partner, time, "dummy_body"));
                                         // Stores the original path rather than the temp copy, so
                                         // Delete edits the real database.
@@ -472,17 +472,17 @@ namespace Alvolia
                         {
                             cmd.Connection.Open();
                             cmd.CommandText = "select author, json, originalarrivaltime, sendingstatus from messages;";
-                            using (var mp = cmd.ExecuteReader())
-                                while (mp.Read())
+                            using (var reader = cmd.ExecuteReader())
+                                while (reader.Read())
                                 {
-                                    var status = Util.TypeConversion.IntOrNull(mp["sendingstatus"]);
+                                    var status = Util.TypeConversion.IntOrNull(reader["sendingstatus"]);
                                     if (status == null || status.Value == 1) // "added-to-chat"
                                         continue;
-                                    var sender = (string) mp["author"];
+                                    var sender = (string) reader["author"];
                                     // The raw json column stands in as the partner text; a NULL
                                     // becomes an empty string.
-                                    var partner = mp["json"] is DBNull ? string.Empty : (string) mp["json"];
-                                    var time = Time.FromFirefoxTime((long) mp["originalarrivaltime"]);
+                                    var partner = reader["json"] is DBNull ? string.Empty : (string) reader["json"];
+                                    var time = Time.FromFirefoxTime((long) reader["originalarrivaltime"]);
                                     Chats.Add(new Chat(sender, partner, time, "dummy_body"));
                                     FoundFiles.AddIfUnique(dbFile);
                                     if (!OnItemCollected(Chats.Count))
@@ -522,10 +522,10 @@ namespace Alvolia
                         {
                             cmd.Connection.Open();
                             cmd.CommandText = "select * from messagesv12";
-                            using (var mp = cmd.ExecuteReader())
-                                while (mp.Read())
+                            using (var reader = cmd.ExecuteReader())
+                                while (reader.Read())
                                 {
-                                    if (mp["nsp_data"] != null)
+                                    if (reader["nsp_data"] != null)
                                     {
                                         // Each row becomes a placeholder Chat stamped with the
                                         // current time, because only the row count is used.

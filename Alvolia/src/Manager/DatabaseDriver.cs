@@ -78,7 +78,7 @@ namespace Alvolia.Manager
 
         /// <summary>
         /// Filled from the rescue trailer by Open and written back into it by Close through
-        /// SaveResueData.
+        /// SaveRescueData.
         /// </summary>
         public string _email,_question,_answer;
         /// <summary>
@@ -109,9 +109,9 @@ namespace Alvolia.Manager
         /// two strings become the name and tooltip of the bin category when MoveCategoryToBin has
         /// to create it.
         /// </summary>
-        public DatabaseDriver(string[] categorys, string groupDeleted, string toolTipNodeDeleted,bool customAction = false)
+        public DatabaseDriver(string[] categories, string groupDeleted, string toolTipNodeDeleted,bool customAction = false)
         {
-            _categoryNames = categorys;
+            _categoryNames = categories;
             _GroupDeleted = groupDeleted;
             _ToolTipNodeDeleted = toolTipNodeDeleted;
             _customAction = customAction;
@@ -542,7 +542,7 @@ namespace Alvolia.Manager
                     Logger.Write("Open(): !skipInfo: " + skipInfo);
                     // This has to happen before SQLite opens the file, because it truncates the
                     // appended trailer (removeInfo defaults to true) and leaves only database
-                    // bytes. The fields it fills are written back by SaveResueData when Close runs
+                    // bytes. The fields it fills are written back by SaveRescueData when Close runs
                     // with skipInfo false.
                     ReadRescueData(out _password,out _email ,out _question,out _answer);
                 }
@@ -701,11 +701,11 @@ namespace Alvolia.Manager
 
             try
             {
-                // SaveResueData appends to _databaseFile, so it must run before that field is
+                // SaveRescueData appends to _databaseFile, so it must run before that field is
                 // cleared on the next line.
                 if (!skipInfo)
                 {
-                    SaveResueData();
+                    SaveRescueData();
                 }
             }
             catch (Exception)
@@ -1524,7 +1524,7 @@ namespace Alvolia.Manager
         /// Delimiter, then one byte holding the payload length. It writes nothing unless all four
         /// values are non-empty, and it must run while no connection holds the file.
         /// </summary>
-        private void SaveResueData()
+        private void SaveRescueData()
         {
             Logger.Write("SaveResueData()");
             if (_password == null || _email == null ||
