@@ -487,13 +487,13 @@ namespace SavapiHelper
         {
             get
             {
-                string sQuarantineFolderPath = Path.Combine(Helper.DocumentsFolder, "History");
+                string sHistoryFolderPath = Path.Combine(Helper.DocumentsFolder, "History");
                 //check if history folder exists and create it if not
-                if (!Directory.Exists(sQuarantineFolderPath))
+                if (!Directory.Exists(sHistoryFolderPath))
                 {
-                    Directory.CreateDirectory(sQuarantineFolderPath);
+                    Directory.CreateDirectory(sHistoryFolderPath);
                 }
-                return sQuarantineFolderPath;
+                return sHistoryFolderPath;
             }
         }
         public static string MotifLibFolder
@@ -513,12 +513,12 @@ namespace SavapiHelper
         {
             get
             {
-                string sMotifLibFolderPath = Path.Combine(MotifLibFolder, "on_access");
-                if (!Directory.Exists(sMotifLibFolderPath))
+                string sOnAccessFolderPath = Path.Combine(MotifLibFolder, "on_access");
+                if (!Directory.Exists(sOnAccessFolderPath))
                 {
                     return string.Empty;
                 }
-                return sMotifLibFolderPath;
+                return sOnAccessFolderPath;
             }
         }
         public static string ScanFolderListFile
@@ -746,7 +746,7 @@ namespace SavapiHelper
 
             LoggerSavapi.Write("FILE: " + filePath + " CLEANING RESULT: " + data.CleanResult);
 
-            var task1 = Task.Factory.StartNew(() =>
+            var historyTask = Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -782,7 +782,7 @@ namespace SavapiHelper
                 }
             });
             
-            var task2 = Task.Factory.StartNew(() =>
+            var quarantineTask = Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -795,7 +795,7 @@ namespace SavapiHelper
 
             });
 
-            var tasks = new List<Task>() { task1, task2 };
+            var tasks = new List<Task>() { historyTask, quarantineTask };
             try
             {
                 Task.WaitAll(tasks.ToArray(), 33000);
@@ -884,20 +884,20 @@ namespace SavapiHelper
             if (!Directory.Exists(secondDir))
                 return;
 
-            string extactSystem = SysInfo.IsWin10 || SysInfo.IsEightAndAbove ? Path.Combine(secondDir, @"win8") : Path.Combine(secondDir, @"win7");
+            string systemFolder = SysInfo.IsWin10 || SysInfo.IsEightAndAbove ? Path.Combine(secondDir, @"win8") : Path.Combine(secondDir, @"win7");
 
-            if (!Directory.Exists(extactSystem))
+            if (!Directory.Exists(systemFolder))
                 return;
 
-            string sourceFolder = extactSystem;
+            string sourceFolder = systemFolder;
 
-            string destionationFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string destinationFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            if (!Directory.Exists(destionationFolder))
+            if (!Directory.Exists(destinationFolder))
                 return;
 
             string sourceFile = Path.Combine(sourceFolder, filename);
-            string destinationFile = Path.Combine(destionationFolder, filename);
+            string destinationFile = Path.Combine(destinationFolder, filename);
 
             if (!File.Exists(sourceFile))
             {
