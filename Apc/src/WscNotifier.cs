@@ -251,23 +251,23 @@ namespace Apc
            
             lock (_stackState)
             {
-                if (t4==null || t4!=null && t4.Status == TaskStatus.RanToCompletion)
+                if (_updateTask==null || _updateTask!=null && _updateTask.Status == TaskStatus.RanToCompletion)
                 {
-                    t4 = new Task(() =>
+                    _updateTask = new Task(() =>
                     {
                         actionState(state, upToDate);
                     });
-                    t4.Start();
+                    _updateTask.Start();
 
                 }
                 else
                 {
                     // The running task may have taken its state before this one was pushed, so this
                     // state gets a task of its own once that one ends.
-                    t4 = t4.ContinueWith(task => actionState(state, upToDate));
+                    _updateTask = _updateTask.ContinueWith(task => actionState(state, upToDate));
                 }
 
-                return t4;
+                return _updateTask;
             }
         }
         public static bool UpdateProtectionSettings(WSC_SECURITY_PRODUCT_SUBSTATUS state)
@@ -323,7 +323,7 @@ namespace Apc
             LoggerApc.Write("WscNotifier InitializeElamPpl");
             Updater.UpdateResultNotifyServiceEvent += Updater_UpdateResultNotifyServiceEvent;
             bool authenticated = false;
-            bool registerd = false;
+            bool registered = false;
             try
             {
                 ProviderName = GetLastProviderNameIfExist();
@@ -362,8 +362,8 @@ namespace Apc
                 {
                     return false;
                 }
-                registerd = RegisterInWsc();
-                LoggerApc.Write("WscNotifier InitializeElamPpl register status: " + registerd);
+                registered = RegisterInWsc();
+                LoggerApc.Write("WscNotifier InitializeElamPpl register status: " + registered);
 
             }
             catch (Exception exception)
@@ -372,7 +372,7 @@ namespace Apc
             }
             Savapi.ApStateChanged += Savapi_ApStateChanged;
 
-            return registerd;
+            return registered;
         }
         private static void Savapi_ApStateChanged(bool isEnabled)
         {
@@ -390,15 +390,15 @@ namespace Apc
         {
             ManagementObjectSearcher wmiSearch = new ManagementObjectSearcher("root\\SecurityCenter2", "SELECT * FROM AntiVirusProduct");
             ManagementObjectCollection collection = wmiSearch.Get();
-            string pv = string.Empty;
+            string providerName = string.Empty;
             foreach (ManagementBaseObject managementBaseObject in collection)
             {
                 if (managementBaseObject != null)
                 {
-                    var pvObj = ((ManagementObject)managementBaseObject)["displayName"];
-                    if (pvObj.ToString().Contains(LabelSetup.LabelName))
+                    var displayName = ((ManagementObject)managementBaseObject)["displayName"];
+                    if (displayName.ToString().Contains(LabelSetup.LabelName))
                     {
-                        pv = pvObj.ToString();
+                        providerName = displayName.ToString();
                         break;
                     }
                 }
@@ -406,19 +406,19 @@ namespace Apc
             collection.Dispose();
             wmiSearch.Dispose();
 
-            if (pv == string.Empty)
+            if (providerName == string.Empty)
             {
-                pv = LabelSetup.LabelName;
+                providerName = LabelSetup.LabelName;
             }
-            else if (!char.IsWhiteSpace(pv[pv.Length - 1]))
+            else if (!char.IsWhiteSpace(providerName[providerName.Length - 1]))
             {
-                pv = pv.PadRight(pv.Length + 1);
+                providerName = providerName.PadRight(providerName.Length + 1);
             }
             else
             {
-                pv = pv.TrimEnd(new char[0]);
+                providerName = providerName.TrimEnd(new char[0]);
             }
-            return pv;
+            return providerName;
         }
 
         public static bool UninstallElam(string logPath)
@@ -459,16 +459,16 @@ namespace Apc
                         return false;
                     }
 
-                    bool registerd = RegisterInWsc();
-                    LoggerApc.Write("ELAM UninstallSteps: register: " + registerd);
+                    bool registered = RegisterInWsc();
+                    LoggerApc.Write("ELAM UninstallSteps: register: " + registered);
                 }
                                 
                 var updatedStatus = false;
-                var tupdate = UpdateStatus(WSC_SECURITY_PRODUCT_STATE.WSC_SECURITY_PRODUCT_STATE_OFF, true);
-                if (tupdate != null)
+                var updateTask = UpdateStatus(WSC_SECURITY_PRODUCT_STATE.WSC_SECURITY_PRODUCT_STATE_OFF, true);
+                if (updateTask != null)
                 {
-                    tupdate.Wait(9999);
-                    updatedStatus = tupdate.IsCompleted;
+                    updateTask.Wait(9999);
+                    updatedStatus = updateTask.IsCompleted;
                 }
                 LoggerApc.Write("ELAM updateStatus = " + updatedStatus);
                 
@@ -534,11 +534,11 @@ namespace Apc
                 }
 
                 var updatedStatus = false;
-                var tupdate = UpdateStatus(WSC_SECURITY_PRODUCT_STATE.WSC_SECURITY_PRODUCT_STATE_OFF, true);
-                if (tupdate != null)
+                var updateTask = UpdateStatus(WSC_SECURITY_PRODUCT_STATE.WSC_SECURITY_PRODUCT_STATE_OFF, true);
+                if (updateTask != null)
                 {
-                    tupdate.Wait(22222);
-                    updatedStatus = tupdate.IsCompleted;
+                    updateTask.Wait(22222);
+                    updatedStatus = updateTask.IsCompleted;
                 }
                 LoggerApc.Write("WscNotifier CloseElam updateStatus = " + updatedStatus);
 
@@ -591,7 +591,7 @@ namespace Apc
             LoggerApc.Write("WscNotifier ServiceExists");
 
             var exists = false;
-            foreach (var servdata in ServiceController.GetServices().Where(serviceController => serviceController.ServiceName.Equals(serviceName)))
+            foreach (var service in ServiceController.GetServices().Where(serviceController => serviceController.ServiceName.Equals(serviceName)))
             {
                 exists = true;
                 break;
@@ -659,16 +659,16 @@ namespace Apc
         {
             LoggerApc.Write("WscNotifier IsServiceRunning");
 
-            var sc = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == serviceName);
+            var service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == serviceName);
 
-            if (sc == null)
+            if (service == null)
             {
                 return false;
             }
 
-            LoggerApc.Write("      : " + (sc.Status == ServiceControllerStatus.Running));
+            LoggerApc.Write("      : " + (service.Status == ServiceControllerStatus.Running));
 
-            return sc.Status == ServiceControllerStatus.Running;
+            return service.Status == ServiceControllerStatus.Running;
 
         }
 
@@ -733,7 +733,7 @@ namespace Apc
         }
 
         private static volatile bool _updateAvailable = false;
-        private static Task t4;
+        private static Task _updateTask;
         public static bool UpdateAvailable
         {
             get => _updateAvailable;
