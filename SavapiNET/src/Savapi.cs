@@ -252,7 +252,7 @@ namespace SavapiNET
             CheckResult(NativeMethods.SAVAPI_initialize(ref savapiGlobalInitProperties));
             // The sync structures must exist before anything creates a Scanner. Uninitialize
             // disposes them.
-            Scanner.CreateSyncStrctures();
+            Scanner.CreateSyncStructures();
 
             if (protectionCloud == ProtectionCloud.Enabled)
             {

@@ -128,7 +128,7 @@ namespace SavapiNET
             OnReportError.SafeInvoke(this, new ErrorEventArgs(new ErrorData { Category = ErrorCategory.Generic, ErrorLevel = ErrorLevel.Error }, exception));
         }
 
-        public static void CreateSyncStrctures()
+        public static void CreateSyncStructures()
         {
             // The post-phase action runs once per phase, after every scanner has signalled, so the
             // engine reloads only when no instance is alive. A failed reload still signals its end
