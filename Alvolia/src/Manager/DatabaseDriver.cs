@@ -1582,8 +1582,7 @@ namespace Alvolia.Manager
                 }
 
                 string encoded = Crypto.EncryptStringAES_CryptoJS_Formated(Serializer.SerializeObject(listRecords));
-                string value = Serializer.SerializeObject(new JsonFormat { type = "creeds", value = encoded });
-                return value;
+                return Serializer.SerializeObject(new JsonFormat { type = "creeds", value = encoded });
             }
             catch(Exception ex)
             {
