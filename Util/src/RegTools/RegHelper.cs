@@ -246,8 +246,7 @@ namespace Util.RegTools
                 RegistryValueKind valueKind;
                 if (returnvalue == 0)
                 {
-                    var value = RegHelper.GetRegistryValue(regKeyHandle, valueName, defaultValue, out valueKind);
-                    return value;
+                    return RegHelper.GetRegistryValue(regKeyHandle, valueName, defaultValue, out valueKind);
                 }
                 else
                     return null;
