@@ -317,10 +317,10 @@ namespace Util
         /// The lengths from RegQueryInfoKey exclude the terminating null, hence the +1. A longest
         /// name of 12 characters gives a 13-character buffer.
         /// </summary>
-        private string[] QueryNames(uint count, uint maxLenght, QueryNameDelegate QueryName)
+        private string[] QueryNames(uint count, uint maxLength, QueryNameDelegate QueryName)
         {
             var names = new string[count];
-            var sb = new StringBuilder((int)maxLenght + 1);
+            var sb = new StringBuilder((int)maxLength + 1);
             var capacity = (uint)sb.Capacity;
             for (uint i = 0; i < count; i++)
             {

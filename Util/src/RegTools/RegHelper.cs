@@ -115,11 +115,11 @@ namespace Util.RegTools
 
 
         /// <summary>
-        /// Enumerates names by index from 0 to count - 1. count and maxLenght come from a
+        /// Enumerates names by index from 0 to count - 1. count and maxLength come from a
         /// RegQueryInfoKey snapshot. Any nonzero result, including an index that no longer exists,
         /// throws Win32Exception.
         /// </summary>
-        static string[] QueryNames(UIntPtr hKey, uint count, uint maxLenght, QueryNameDelegate QueryName)
+        static string[] QueryNames(UIntPtr hKey, uint count, uint maxLength, QueryNameDelegate QueryName)
         {
             if (count == 0)
             {
@@ -127,9 +127,9 @@ namespace Util.RegTools
                 return new string[] { };
             }
             var names = new string[count];
-            // maxLenght excludes the terminating NUL, so one more char is reserved. For example, a
+            // maxLength excludes the terminating NUL, so one more char is reserved. For example, a
             // longest name of 10 chars gives a capacity of 11.
-            var nameStr = new System.Text.StringBuilder((int)maxLenght + 1);
+            var nameStr = new System.Text.StringBuilder((int)maxLength + 1);
             // This is in/out: it goes in as the buffer size in chars and comes back as the length
             // of the name written.
             uint charCount = (uint)nameStr.Capacity;
@@ -148,14 +148,14 @@ namespace Util.RegTools
             return names;
         }
 
-        public static string[] QueryValueNames(UIntPtr hKey, uint count, uint maxLenght)
+        public static string[] QueryValueNames(UIntPtr hKey, uint count, uint maxLength)
         {
-            return QueryNames(hKey, count, maxLenght, RegHelper.RegEnumValue);
+            return QueryNames(hKey, count, maxLength, RegHelper.RegEnumValue);
         }
 
-        public static string[] QuerySubkeyNames(UIntPtr hKey, uint count, uint maxLenght)
+        public static string[] QuerySubkeyNames(UIntPtr hKey, uint count, uint maxLength)
         {
-            return QueryNames(hKey, count, maxLenght, RegHelper.RegEnumKeyEx);
+            return QueryNames(hKey, count, maxLength, RegHelper.RegEnumKeyEx);
         }
 
         /// <summary>
