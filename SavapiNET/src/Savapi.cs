@@ -127,10 +127,10 @@ namespace SavapiNET
                 CheckResult(NativeMethods.SAVAPI_engine_versions_get(ref engineVersion,
                                                                      ref enginePackVersion,
                                                                      ref vdfVersion));
-                Version version1 = new Version((int)engineVersion.major,    (int)engineVersion.minor,    (int)engineVersion.build_major, (int)engineVersion.build_minor);
-                Version version2 = new Version((int)enginePackVersion.major,(int)enginePackVersion.minor,(int)enginePackVersion.build_major, (int)enginePackVersion.build_minor);
-                Version version3 = new Version((int)vdfVersion.major,       (int)vdfVersion.minor,       (int)vdfVersion.build_major,    (int)vdfVersion.build_minor);
-                return String.Format("{4}{0}{3}{5}{1}{3}{6}{2}", version1, version2, version3, Environment.NewLine, "Engine version: ", "Engine pack: ", "VDF version: ");
+                Version engine = new Version((int)engineVersion.major,    (int)engineVersion.minor,    (int)engineVersion.build_major, (int)engineVersion.build_minor);
+                Version enginePack = new Version((int)enginePackVersion.major,(int)enginePackVersion.minor,(int)enginePackVersion.build_major, (int)enginePackVersion.build_minor);
+                Version vdf = new Version((int)vdfVersion.major,       (int)vdfVersion.minor,       (int)vdfVersion.build_major,    (int)vdfVersion.build_minor);
+                return String.Format("{4}{0}{3}{5}{1}{3}{6}{2}", engine, enginePack, vdf, Environment.NewLine, "Engine version: ", "Engine pack: ", "VDF version: ");
             }
         }
 
